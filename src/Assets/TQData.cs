@@ -1,0 +1,38 @@
+using System.IO;
+using System.Linq;
+using System.Collections.Generic;
+using System.Text;
+using MonoGame.Utilities.Deflate;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+ 
+namespace renbezo
+{
+  // Used to obtain files from the archive
+  static class TQData
+  {
+    private static readonly FileStream     dataFileStream = new FileStream("tq.bin"  , FileMode.Open, FileAccess.Read);
+    private static readonly BinaryReader   reader         = new BinaryReader(dataFileStream, Encoding.ASCII);
+    
+    public static Stream GetFile(string name)
+    {
+      // Expand to 7 characters
+      while (name.Length < 7) name += " ";
+      // Convert to array to avoid method overhead in inner loop
+      char[] name_arr = name.ToCharArray();
+        
+      dataFileStream.Position = 0;
+      while (!reader.ReadChars(7).SequenceEqual(name_arr)) {
+        dataFileStream.Seek(4, SeekOrigin.Current);
+      }
+      int dataPos = reader.ReadInt32();
+      dataFileStream.Position = dataPos;
+      using (Stream zReader = new ZlibStream(dataFileStream, CompressionMode.Decompress, true)) {
+        Stream returnStream = new MemoryStream();
+        zReader.CopyTo(returnStream);
+        returnStream.Position = 0;
+        return returnStream;
+      }
+    }
+  }
+}
