@@ -2,7 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Collections.Generic;
 using System.Text;
-using MonoGame.Utilities.Deflate;
+using System.IO.Compression;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
  
@@ -27,7 +27,7 @@ namespace renbezo
       }
       int dataPos = reader.ReadInt32();
       dataFileStream.Position = dataPos;
-      using (Stream zReader = new ZlibStream(dataFileStream, CompressionMode.Decompress, true)) {
+      using (Stream zReader = new ZLibStream(dataFileStream, CompressionMode.Decompress, true)) {
         Stream returnStream = new MemoryStream();
         zReader.CopyTo(returnStream);
         returnStream.Position = 0;

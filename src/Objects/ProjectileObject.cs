@@ -47,7 +47,7 @@ namespace renbezo
 
 		public ProjectileObject(TQGameScreen gameScreen, ProjectileType waveType,
 			int damage, ProjectileOrigin origin, int X, int Y, int DX)
-			: base(gameScreen)
+			: base(gameScreen, 0)
 		{
 			this.Kind = waveType;
 			this.X = X;
@@ -247,7 +247,7 @@ namespace renbezo
 
 					// Delete if hitting wall or damaging tile:
 					if (CheckSolidAlongEdge(SolidityCheckEdge.Front)
-						|| Map.CheckForTilePropertyByPixel(new Point(X, Y - 8), TileProperty.Damage))
+						|| Map.CheckForTilePropertyByPixel(new Point(X, Y - 8), MapManager.TILEPROPS_DAMAGE))
 					{
 						Remove = true;
 					}
@@ -264,7 +264,7 @@ namespace renbezo
 
 					// Delete if hitting wall or damaging tile:
 					if (CheckSolidAlongEdge(SolidityCheckEdge.Front)
-						|| Map.CheckForTilePropertyByPixel(new Point(X, Y - 8), TileProperty.Damage))
+						|| Map.CheckForTilePropertyByPixel(new Point(X, Y - 8), MapManager.TILEPROPS_DAMAGE))
 					{
 						Remove = true;
 					}

@@ -917,7 +917,7 @@ namespace renbezo
                 {
                     if (_ScreamFrames % GALDELIO_SCREAM_INTERVAL == 0)
                     {
-                        var proj = new ProjectileObject(_Game, GameData.Powerups[PowerupType.SuperScream] ? ProjectileType.SuperScream : ProjectileType.Scream, GameData.Powerups[PowerupType.SuperScream] ? SCREAM_STRONG_DAMAGE : SCREAM_WEAK_DAMAGE, ProjectileOrigin.Galdelio, ActionSpotX, ActionSpotY, DX);
+                        var proj = new ProjectileObject(_Game, GameData.Powerups[PowerupType.SuperScream] ? ProjectileType.StrongSound : ProjectileType.WeakSound, GameData.Powerups[PowerupType.SuperScream] ? SCREAM_STRONG_DAMAGE : SCREAM_WEAK_DAMAGE, ProjectileOrigin.Galdelio, ActionSpotX, ActionSpotY, DX);
                         _Game.NewObjects.Add(proj);
                     }
 
@@ -1129,7 +1129,7 @@ namespace renbezo
                 _UnderwaterFrames++;
                 if (_UnderwaterFrames % (GameData.Powerups[PowerupType.Swim] ? GALDELIO_WATER_BREATH_FREQUENCY : GALDELIO_WATER_BREATH_FREQUENCY_CANNOT_SWIM) == 0)
                 {
-                    _Game.NewObjects.Add(new AirBubbleObject(_Game) { X = X + GALDELIO_BREATH_CAPACITY * DX, Y = Y - 8 });
+                    _Game.NewObjects.Add(new AirBubbleObject(_Game, false) { X = X + GALDELIO_BREATH_CAPACITY * DX, Y = Y - 8 });
                     if (CurrentBreath > 0)
                     {
                         CurrentBreath--;

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using static renbezo.Constants;
 
 namespace renbezo
 {
@@ -774,7 +775,7 @@ namespace renbezo
                         int trueIndex = objectData.ObjectIndex - 28;
                         if (GameData.Tiellets[trueIndex])
                             break;
-                        GameObjects.Add(new TielletObject(this, ID, trueIndex) { X = objectData.PixelLocation.X + 8, Y = objectData.PixelLocation.Y + TOTAL_ADDITIONAL_Y_OFFSET });
+                        GameObjects.Add(new TielletObject(this, ID, trueIndex, false) { X = objectData.PixelLocation.X + 8, Y = objectData.PixelLocation.Y + TOTAL_ADDITIONAL_Y_OFFSET });
                         break;
 
                     case ObjectID.AIR_BUBBLE_SPAWNER:
@@ -817,7 +818,7 @@ namespace renbezo
                         break;
 
                     case ObjectID.DUCK: case ObjectID.GOOSE:
-                        WaterfowlKind waterfowlKind = objectData.ObjectIndex == ObjectID.DUCK ? WaterfowlKind.Duck : WaterfowlKind.Goose;
+                        WaterfowlKind waterfowlKind = objectData.ObjectIndex == ObjectID.DUCK ? WaterfowlKind.Mallard : WaterfowlKind.Goose;
                         GameObjects.Add(new WaterfowlObject(this, waterfowlKind, ID) { X = objectData.PixelLocation.X + 8, Y = objectData.PixelLocation.Y + TOTAL_ADDITIONAL_Y_OFFSET, Flipped = RNG.Next(2) == 0 });
                         break;
 
@@ -1377,7 +1378,7 @@ namespace renbezo
                     continue;
 
                 TQSpriteFrame sprite = gameObject.SpriteFrame;
-                _SpritesheetBitmap.DrawRegionTo(Canvas, hotspot.X - ViewLeft, hotspot.Y - ViewTop, sprite.SourceX, sprite.SourceY, spriteBank.Width, spriteBank.Height, flipped ? BitmapOrientation.FlipH : BitmapOrientation.Normal, gameObject.Filter);
+                _SpritesheetBitmap.DrawRegionTo(Canvas, hotspot.X - ViewLeft, hotspot.Y - ViewTop, sprite.SourceX, sprite.SourceY, spriteBank.Width, spriteBank.Height, flipped ? BitmapOrientation.FlipHorizontal : BitmapOrientation.Normal, gameObject.Filter);
             }
         }
 

@@ -125,7 +125,7 @@ namespace renbezo
 			{
 				for (var i = 0; i < destroyedTiles.Count; i++)
 				{
-					if ((destroyedTiles[i] & 0xFFFFFF) != (bankIndex & 0xFFFFFF))
+					if ((destroyedTiles[i] & 0xFFFFFF) != (Identifier & 0xFFFFFF))
 						continue;
 
 					var y = (int) ((destroyedTiles[i] & 0xF0000000) >> 28);

@@ -144,7 +144,7 @@ namespace renbezo
 		{
 			ClearData();
 			_GaldelioSpawnMapPoint = new TQMapSegment(
-				new MapIdentity(TQMapLoadParam.ByIdentifier, TQMapSegment.GaldelioStartPosition.MapID)).Location;
+				new MapIdentity(TQMapLoadParam.ByIdentifier, TQMapSegment.GaldelioStartPosition.MapID), null, null).Location;
 		}
 
 		public bool AddToBestiary(int index)

@@ -291,7 +291,7 @@ namespace renbezo {
         }
 
         private void UpdateQuack() {
-            if (_QuackTimer < QUACK_FIRE_TIME && _QuackTimer % 3 == 2) _Game.NewObjects.Add(new ProjectileObject(_Game, IsGoose ? ProjectileType.StrongSound : ProjectileType.Sound, 1, ProjectileOrigin.Other, ActionSpotX, ActionSpotY, DX));
+            if (_QuackTimer < QUACK_FIRE_TIME && _QuackTimer % 3 == 2) _Game.NewObjects.Add(new ProjectileObject(_Game, IsGoose ? ProjectileType.StrongSound : ProjectileType.WeakSound, 1, ProjectileOrigin.Other, ActionSpotX, ActionSpotY, DX));
             _QuackTimer++;
             if (_QuackTimer == QUACK_TIME) Transition(WaterfowlAction.Pause);
         }
