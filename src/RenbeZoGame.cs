@@ -32,30 +32,41 @@ internal class TQGame : Game {
         this._SpriteBatch = new SpriteBatch( this.GraphicsDevice );
         this._ScreenTexture = new Texture2D( this.GraphicsDevice, Constants.SCREEN_WIDTH, Constants.SCREEN_HEIGHT );
 
-        TQGameOptions.LoadOptions();
-        TQInput.LoadInputConfiguration();
-        TQMapSegment.LoadStaticData();
-        TQHelpPages.LoadPages();
-        TQAudio.LoadMusicData();
+        TQGame.LoadStaticData();
         TQCustomTouchScreen.LoadTouchGraphics( this.GraphicsDevice );
 
         this._Screen = new TQSplashScreen( true );
     }
 
+    // What the screens read before the first of them starts
+    internal static void LoadStaticData() {
+        TQGameOptions.LoadOptions();
+        TQInput.LoadInputConfiguration();
+        TQMapSegment.LoadStaticData();
+        TQHelpPages.LoadPages();
+        TQAudio.LoadMusicData();
+    }
+
     protected override void Update( GameTime gameTime ) {
         TQInput.Update( this._Screen.GetCustomTouchKeys );
-        this._Screen.Update();
-        while( this._Screen.NewScreen != null ) {
-            TQScreen next = this._Screen.NewScreen;
-            this._Screen.NewScreen = null;
-            this._Screen = next;
-        }
+        this._Screen = TQGame.Step( this._Screen );
         TQAudio.PopSounds();
 
         if( this._Screen.TerminateGame ) {
             this.Exit();
         }
         base.Update( gameTime );
+    }
+
+    // One frame of a screen; returns the screen that runs next, following each screen's NewScreen link
+    internal static TQScreen Step( TQScreen screen ) {
+        screen.Update();
+        while( screen.NewScreen != null ) {
+            TQScreen next = screen.NewScreen;
+            screen.NewScreen = null;
+            screen = next;
+        }
+        return screen;
     }
 
     protected override void Draw( GameTime gameTime ) {
