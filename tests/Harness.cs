@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using renbezo;
 using Xunit;
@@ -21,6 +23,9 @@ namespace RenbeZo.Tests
             Directory.CreateDirectory(Path.Combine(ConfigHome, "RenbeZoDemo"));
             Directory.SetCurrentDirectory(AppContext.BaseDirectory);
             TQGame.LoadStaticData();
+            // no touch screen here (MonoGame asks its window, which tests have none of)
+            FieldInfo touch = typeof(TQInput).GetField("_TouchSupportKind", BindingFlags.NonPublic | BindingFlags.Static);
+            touch.SetValue(null, Enum.Parse(touch.FieldType, "No"));
         }
 
         public static TQScreen Run(TQScreen screen, int frames, params GameKey[] keys)
@@ -34,6 +39,17 @@ namespace RenbeZo.Tests
             return screen;
         }
 
+        // runs frames, pressing MenuConfirm now and then so that popups close, until the screen is one of T
+        public static TQScreen RunUntil<T>(TQScreen screen, int maxFrames)
+        {
+            for (int i = 0; i < maxFrames && !(screen is T); i++)
+                screen = Run(screen, 1, i % 32 == 31 ? new[] { GameKey.MenuConfirm } : new GameKey[0]);
+            return screen;
+        }
+
+        public static TQScreen ParentOf(TQScreen popup) =>
+            (TQScreen)typeof(TQReplicateParentScreen).GetField("Parent", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(popup);
+
         // press and release a key
         public static TQScreen Press(TQScreen screen, GameKey key) => Run(Run(screen, 1, key), 1);
 
@@ -42,6 +58,23 @@ namespace RenbeZo.Tests
             if (TQGameData.HasSaveFile)
                 File.Delete(TQGameData.SaveFileName);
         }
+
+        // takes the enemies and their projectiles out, for jobs that do not involve them
+        public static TQGameScreen Quiet(TQGameScreen game)
+        {
+            Objects(game).RemoveAll(obj => obj.IsEnemy || obj is ProjectileObject);
+            return game;
+        }
+
+        public static List<BaseGameObject> Objects(TQGameScreen game) =>
+            (List<BaseGameObject>)typeof(TQGameScreen).GetField("GameObjects", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(game);
+
+        // world pixel of a tile's bottom row in a segment, where an object standing on the tile below has its Y
+        public static int PixelX(int segmentX, int tileX) => (segmentX * 16 + tileX) * 16 + 8;
+        public static int PixelY(int segmentY, int tileY) => (segmentY * 16 + tileY) * 16 + 15;
+
+        public static int TileAt(TQGameScreen game, int segmentX, int segmentY, int tileX, int tileY) =>
+            game.Map.GetTileIndexByTile(new Microsoft.Xna.Framework.Point(segmentX * 16 + tileX, segmentY * 16 + tileY));
 
         public static int MapID(int segmentX, int segmentY) => 0x100000 | segmentX << 8 | segmentY;
 
@@ -58,7 +91,7 @@ namespace RenbeZo.Tests
         public static TQGameScreen Warp(TQGameScreen game, int segmentX, int segmentY, int tileX, int tileY)
         {
             game.ApplyWarp(new GaldelioLocation { MapID = MapID(segmentX, segmentY), X = tileX, Y = tileY });
-            return Assert.IsType<TQGameScreen>(Run(game, 60));
+            return Assert.IsType<TQGameScreen>(Run(game, 90));
         }
     }
 }

@@ -1,0 +1,205 @@
+using System.Linq;
+using renbezo;
+using Xunit;
+using static RenbeZo.Tests.Harness;
+
+namespace RenbeZo.Tests
+{
+    // The gameplay jobs, played on the demo world through TQGameScreen
+    public class WorldTests
+    {
+        [Fact]
+        public void WalkingRightMovesGaldelioUntilAWallStopsHer()
+        {
+            TQGameScreen game = NewGame();
+            int startX = game.PlayerGaldelio.X;
+            Run(game, 90, GameKey.Right);
+            int stoppedX = game.PlayerGaldelio.X;
+            Run(game, 10, GameKey.Right);
+
+            Assert.True(stoppedX > startX);
+            Assert.Equal(stoppedX, game.PlayerGaldelio.X);
+            Assert.True(stoppedX < (26 * 16 + 13) * 16); // the wall in the start segment
+        }
+
+        [Fact]
+        public void AJumpLeavesTheGroundAndLands()
+        {
+            TQGameScreen game = Warp(NewGame(), 26, 21, 8, 11);
+            int groundY = game.PlayerGaldelio.Y;
+            Run(game, 10, GameKey.Jump);
+            Assert.True(game.PlayerGaldelio.Y < groundY - 16);
+            Run(game, 60);
+            Assert.Equal(groundY, game.PlayerGaldelio.Y);
+        }
+
+        [Fact]
+        public void SpikesHurtAndKnockBack()
+        {
+            TQGameScreen game = Warp(NewGame(), 27, 21, 6, 11);
+            Run(game, 5, GameKey.Left);
+            Run(game, 30, GameKey.Right);
+            Assert.Equal(TQGameData.INITIAL_HEALTH - 1, game.GameData.GaldelioHealth);
+            Assert.True(game.PlayerGaldelio.InvulnerabilityTime > 0);
+        }
+    
+
+        [Fact]
+        public void PickupsHealRaiseHealthAndCountFeathers()
+        {
+            TQGameScreen game = Quiet(Warp(NewGame(), 29, 21, 15, 11)); // on the endless almond, beside broggle and millet
+            game.GameData.GaldelioMaxHealth = 10;
+            game.GameData.GaldelioHealth = 1;
+            Run(game, 2);
+            Assert.Equal(2, game.GameData.GaldelioHealth);
+            game.GameData.GaldelioHealth = 1;
+            Run(game, 8, GameKey.Left);
+            Assert.Equal(4, game.GameData.GaldelioHealth);
+            game.GameData.GaldelioHealth = 1;
+            Run(game, 8, GameKey.Left);
+            Assert.Equal(3, game.GameData.GaldelioHealth);
+            Assert.Empty(game.GameData.CollectedPickupIDs); // endless ones come back
+
+            game = Warp(game, 27, 21, 6, 3); // the ledge with a heart
+            game.GameData.GaldelioMaxHealth = 5;
+            Run(game, 16, GameKey.Left);
+            Assert.Equal(6, game.GameData.GaldelioMaxHealth);
+
+            game = Warp(game, 27, 21, 12, 9); // the platform with a feather
+            Run(game, 10, GameKey.Left);
+            Assert.Equal(1, game.GameData.Feathers);
+            Assert.Equal(2, game.GameData.CollectedPickupIDs.Count);
+        }
+
+        [Fact]
+        public void TheSwitchFlipsItsGateOnTheMapAndMinimap()
+        {
+            TQGameScreen game = Quiet(Warp(NewGame(), 28, 21, 6, 11));
+            Run(game, 24, GameKey.Right); // to the switch
+            int gate = TileAt(game, 28, 21, 11, 11);
+            byte minimap = game.GameData.Minimap[28 * 16 + 11, 21 * 16 + 11];
+            Run(Press(game, GameKey.Up), 30);
+            Assert.True(game.GameData.Switches[2]);
+            Assert.Equal(gate ^ 16, TileAt(game, 28, 21, 11, 11));
+            Assert.NotEqual(minimap, game.GameData.Minimap[28 * 16 + 11, 21 * 16 + 11]);
+        }
+
+        [Fact]
+        public void TheElevatorCarriesGaldelioToItsOtherEnd()
+        {
+            TQGameScreen game = Quiet(Warp(NewGame(), 30, 21, 1, 11));
+            Run(Press(game, GameKey.Up), 160);
+            Assert.Equal(PixelY(21, 4), game.PlayerGaldelio.Y);
+            Assert.False(game.PlayerGaldelio.IsInElevator);
+        }
+
+        [Fact]
+        public void PerchingWritesTheSaveFile()
+        {
+            DeleteSave();
+            TQGameScreen game = NewGame();
+            Run(game, 40);
+            Press(game, GameKey.Interact);
+            Assert.True(TQGameData.HasSaveFile);
+            var saved = new TQGameData();
+            saved.LoadGame();
+            Assert.Equal(TQMapSegment.GaldelioStartPosition.MapID, saved.GaldelioLocation.MapID);
+            DeleteSave();
+        }
+
+        [Fact]
+        public void BitesKillAGreyRatThatTheBestiaryRecords()
+        {
+            TQGameScreen game = Warp(NewGame(), 27, 21, 5, 11);
+            game.GameData.GaldelioMaxHealth = game.GameData.GaldelioHealth = 10;
+            RodentObject rat = Objects(game).OfType<RodentObject>().Single(r => r.BestiaryID == 2);
+            Assert.Contains(2, game.GameData.BestiaryIDs);
+            for (int i = 0; i < 200 && !rat.Remove; i++)
+            {
+                game.PlayerGaldelio.X = rat.X - 14;
+                game.PlayerGaldelio.Y = rat.Y;
+                Run(game, 1, i % 2 == 0 ? new[] { GameKey.Bite, GameKey.Right } : new[] { GameKey.Right });
+            }
+            Assert.True(rat.Remove);
+            Assert.Contains(game.NewObjects, obj => obj is GhostObject);
+        }
+
+        [Fact]
+        public void DefeatingGhoydraSetsItsFlagAndDropsHighJump()
+        {
+            DeleteSave();
+            TQGameScreen game = Warp(NewGame(), 31, 21, 1, 11);
+            Run(game, 14, GameKey.Right); // onto the trigger
+            Assert.IsType<GhoydraObject>(game.Boss);
+
+            game.Boss.Damage(game.Boss.MaxHealth, true, true);
+            Assert.True(game.GameData.Bosses[0]);
+            Assert.Contains(game.NewObjects, o => o is PickupObject p && p.Powerup == PowerupType.HighJump);
+            RunUntil<TQGameScreen>(Run(game, 200), 100);
+            Assert.Null(game.Boss);
+
+            game.ApplyWarp(new GaldelioLocation { MapID = MapID(32, 21), X = 0, Y = 8 }); // on the lake's platform, under the pickup
+            Assert.IsType<TQMessagePopup>(RunUntil<TQMessagePopup>(game, 100));
+            Assert.True(game.GameData.Powerups[PowerupType.HighJump]);
+        }
+
+        [Fact]
+        public void RescuingTheTielletEndsTheDemoOnTheGameOverScreen()
+        {
+            TQGameScreen game = NewGame();
+            game.ApplyWarp(new GaldelioLocation { MapID = MapID(33, 21), X = 10, Y = 11 });
+            TQScreen screen = RunUntil<TQGameOverScreen>(game, 1500);
+            Assert.True(game.GameData.Tiellets[1]);
+            Assert.IsType<TQGameOverScreen>(screen);
+        }
+
+        [Fact]
+        public void LeavingTheWorldLeadsToGameOverThenTheTitle()
+        {
+            TQGameScreen game = Warp(NewGame(), 30, 21, 10, 11);
+            Run(game, 10, GameKey.Right);
+            TQScreen screen = RunUntil<TQGameOverScreen>(game, 1500);
+            Assert.True(game.ActiveGaldelioHealthIsZero);
+            Assert.IsType<TQGameOverScreen>(screen);
+            screen = RunUntil<TQMenuPopup>(Run(screen, 30), 200);
+            Assert.IsType<TQTitleScreen>(ParentOf(screen));
+        }
+
+        [Fact]
+        public void BreathRunsOutUnderWater()
+        {
+            TQGameScreen game = Quiet(Warp(NewGame(), 29, 21, 8, 13));
+            Assert.True(game.PlayerGaldelio.IsUnderwater);
+            Run(game, 200);
+            Assert.Equal(0, game.PlayerGaldelio.CurrentBreath);
+            Assert.True(game.GameData.GaldelioHealth < TQGameData.INITIAL_HEALTH);
+        }
+
+        [Fact]
+        public void ATutorialsGoalReturnsToTheTutorialMenuWithoutSaving()
+        {
+            DeleteSave();
+            TQScreen screen = RunUntil<TQGameScreen>(Run(new TQGameScreen(false, 1), 1), 100);
+            TQGameScreen game = Warp((TQGameScreen)screen, 27, 18, 12, 11);
+            screen = RunUntil<TQMenuPopup>(Run(game, 12, GameKey.Right), 300);
+            Assert.IsType<TQTitleScreen>(ParentOf(screen));
+            Assert.False(TQGameData.HasSaveFile);
+        }
+
+        [Fact]
+        public void ADestroyedBlockStaysDestroyedAfterSaveAndContinue()
+        {
+            TQGameScreen game = Warp(NewGame(), 30, 21, 5, 4);
+            game.GameData.Powerups[PowerupType.SuperScream] = true;
+            Run(game, 2, GameKey.Right);
+            Run(Press(game, GameKey.Scream), 20);
+            int broken = TileAt(game, 30, 21, 7, 4);
+            Assert.Equal(TileProperty.None, TQTileProperties.TileEffect[broken]);
+
+            game.Save();
+            var continued = new TQGameScreen(true);
+            Assert.Equal(broken, TileAt(continued, 30, 21, 7, 4));
+            DeleteSave();
+        }
+    }
+}
