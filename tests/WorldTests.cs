@@ -131,6 +131,7 @@ namespace RenbeZo.Tests
             TQGameScreen game = Warp(NewGame(), 31, 21, 1, 11);
             Run(game, 14, GameKey.Right); // onto the trigger
             Assert.IsType<GhoydraObject>(game.Boss);
+            Assert.Equal("mrguy", TQAudio.CurrentMusic);
 
             game.Boss.Damage(game.Boss.MaxHealth, true, true);
             Assert.True(game.GameData.Bosses[0]);
@@ -141,6 +142,20 @@ namespace RenbeZo.Tests
             game.ApplyWarp(new GaldelioLocation { MapID = MapID(32, 21), X = 0, Y = 8 }); // on the lake's platform, under the pickup
             Assert.IsType<TQMessagePopup>(RunUntil<TQMessagePopup>(game, 100));
             Assert.True(game.GameData.Powerups[PowerupType.HighJump]);
+        }
+
+        [Fact]
+        public void OnlyHighJumpClearsTheWallBeforeTheTiellet()
+        {
+            int wallLeft = (33 * 16 + 2) * 16;
+            TQGameScreen game = Quiet(Warp(NewGame(), 33, 21, 0, 11));
+            Run(game, 60, GameKey.Right, GameKey.Jump);
+            Assert.True(game.PlayerGaldelio.X < wallLeft);
+
+            game.GameData.Powerups[PowerupType.HighJump] = true;
+            Run(game, 2);
+            Run(game, 60, GameKey.Right, GameKey.Jump);
+            Assert.True(game.PlayerGaldelio.X > wallLeft);
         }
 
         [Fact]

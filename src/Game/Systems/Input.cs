@@ -287,8 +287,6 @@ namespace renbezo
 						break;
 				}
 			}
-
-			State[GameKey.Debug] = GameKeyState.Off; //That key isn't supposed to stay down, ever
 		}
 
 		private static void UpdateKeyboard()
