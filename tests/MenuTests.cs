@@ -139,6 +139,8 @@ namespace RenbeZo.Tests
             byte[] birds = Pixels(help.Canvas);
             Assert.Equal(2, help.Canvas[50, 55]); // the duck is not in the bestiary: no picture
 
+            Assert.All(birds, pixel => Assert.True(pixel < 128)); // palette colours only
+
             help = Press(help, GameKey.Right);
             help.Render();
             Assert.NotEqual(birds, Pixels(help.Canvas));
