@@ -129,7 +129,8 @@ namespace RenbeZo.Tests
         {
             DeleteSave();
             TQGameScreen game = Warp(NewGame(), 31, 21, 1, 11);
-            Run(game, 14, GameKey.Right); // onto the trigger
+            Run(game, 44, GameKey.Right); // onto the trigger
+            Run(game, 2);
             Assert.IsType<GhoydraObject>(game.Boss);
             Assert.Equal("mrguy", TQAudio.CurrentMusic);
 
@@ -139,7 +140,7 @@ namespace RenbeZo.Tests
             RunUntil<TQGameScreen>(Run(game, 200), 100);
             Assert.Null(game.Boss);
 
-            game.ApplyWarp(new GaldelioLocation { MapID = MapID(32, 21), X = 0, Y = 8 }); // on the lake's platform, under the pickup
+            game.ApplyWarp(new GaldelioLocation { MapID = MapID(31, 21), X = 15, Y = 8 }); // on the lake's platform, under the pickup
             Assert.IsType<TQMessagePopup>(RunUntil<TQMessagePopup>(game, 100));
             Assert.True(game.GameData.Powerups[PowerupType.HighJump]);
         }
@@ -199,6 +200,25 @@ namespace RenbeZo.Tests
             screen = RunUntil<TQMenuPopup>(Run(game, 12, GameKey.Right), 300);
             Assert.IsType<TQTitleScreen>(ParentOf(screen));
             Assert.False(TQGameData.HasSaveFile);
+        }
+
+        [Fact]
+        public void AStrongBiteAndAStompBreakCrackedBlocks()
+        {
+            TQGameScreen game = Quiet(Warp(NewGame(), 26, 21, 11, 11));
+            game.GameData.Powerups[PowerupType.StrongBite] = true;
+            int block = TileAt(game, 26, 21, 13, 11);
+            Run(game, 10, GameKey.Right);
+            Run(Press(game, GameKey.Bite), 10);
+            Assert.Equal(block ^ 16, TileAt(game, 26, 21, 13, 11));
+
+            game = Quiet(Warp(game, 29, 21, 14, 11));
+            game.GameData.Powerups[PowerupType.Stomp] = true;
+            block = TileAt(game, 29, 21, 14, 12);
+            Run(game, 8, GameKey.Jump);
+            Run(game, 2, GameKey.Down, GameKey.Bite);
+            Run(game, 20);
+            Assert.Equal(block ^ 16, TileAt(game, 29, 21, 14, 12));
         }
 
         [Fact]
