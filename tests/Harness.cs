@@ -87,11 +87,18 @@ namespace RenbeZo.Tests
             return Assert.IsType<TQGameScreen>(screen);
         }
 
-        // puts Galdelio on a tile of a segment through the game's warp, and lets her land
-        public static TQGameScreen Warp(TQGameScreen game, int segmentX, int segmentY, int tileX, int tileY)
+        // puts Galdelio on a tile of a segment through the game's warp, and lets her land; quiet: with no enemies about
+        public static TQGameScreen Warp(TQGameScreen game, int segmentX, int segmentY, int tileX, int tileY, bool quiet = false)
         {
             game.ApplyWarp(new GaldelioLocation { MapID = MapID(segmentX, segmentY), X = tileX, Y = tileY });
-            return Assert.IsType<TQGameScreen>(Run(game, 90));
+            TQScreen screen = game;
+            for (int i = 0; i < 90; i++)
+            {
+                screen = Run(screen, 1);
+                if (quiet)
+                    Quiet(game);
+            }
+            return Assert.IsType<TQGameScreen>(screen);
         }
     }
 }

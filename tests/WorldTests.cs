@@ -34,9 +34,55 @@ namespace RenbeZo.Tests
         }
 
         [Fact]
+        public void TilesHoldAsTheirKindsSay()
+        {
+            TQGameScreen game = Warp(NewGame(), 26, 21, 4, 9, quiet: true); // on a platform
+            Run(game, 3, GameKey.Down, GameKey.Jump);
+            Run(game, 30);
+            Assert.Equal(PixelY(21, 11), game.PlayerGaldelio.Y); // dropped through to the ground
+
+            game = Warp(game, 27, 21, 12, 11, quiet: true);
+            Run(game, 30, GameKey.Right);
+            Assert.True(game.PlayerGaldelio.X > PixelX(27, 15)); // through the bushes (TielsOnly)
+
+            game = Warp(game, 28, 21, 1, 11, quiet: true);
+            Run(game, 30, GameKey.Right);
+            Assert.True(game.PlayerGaldelio.X < PixelX(28, 3)); // stopped by the barrier (NoTiels)
+
+            game = Warp(game, 27, 21, 3, 11, quiet: true);
+            Run(game, 40, GameKey.Jump);
+            Assert.True(game.PlayerGaldelio.Y < PixelY(21, 5)); // the updraft lifts her far above a jump
+        }
+
+        [Fact]
+        public void PowerupsAddRunDoubleJumpAndGlide()
+        {
+            TQGameScreen game = Warp(NewGame(), 26, 21, 2, 11, quiet: true);
+            game.GameData.Powerups[PowerupType.Run] = true;
+            game.GameData.Powerups[PowerupType.DoubleJump] = true;
+            game.GameData.Powerups[PowerupType.Glide] = true;
+            int x = game.PlayerGaldelio.X;
+            Run(game, 10, GameKey.Right, GameKey.Run);
+            Assert.True(game.PlayerGaldelio.X - x >= 27); // 3 pixels a frame
+
+            Run(game, 12, GameKey.Jump);
+            Run(game, 14);
+            int y = game.PlayerGaldelio.Y;
+            Run(game, 6, GameKey.Jump); // a second jump in the air
+            Assert.True(game.PlayerGaldelio.Y < y - 8);
+
+            Run(game, 20);
+            Run(game, 1, GameKey.Up);
+            y = game.PlayerGaldelio.Y;
+            Run(game, 4, GameKey.Up);
+            Assert.Equal("GALDELIO_GLIDE", game.PlayerGaldelio.SpriteBankName);
+            Assert.Equal(y + 4, game.PlayerGaldelio.Y); // gliding sinks a pixel a frame
+        }
+
+        [Fact]
         public void SpikesHurtAndKnockBack()
         {
-            TQGameScreen game = Warp(NewGame(), 27, 21, 6, 11);
+            TQGameScreen game = Warp(NewGame(), 27, 21, 6, 11, quiet: true);
             Run(game, 5, GameKey.Left);
             Run(game, 30, GameKey.Right);
             Assert.Equal(TQGameData.INITIAL_HEALTH - 1, game.GameData.GaldelioHealth);
@@ -47,7 +93,7 @@ namespace RenbeZo.Tests
         [Fact]
         public void PickupsHealRaiseHealthAndCountFeathers()
         {
-            TQGameScreen game = Quiet(Warp(NewGame(), 29, 21, 15, 11)); // on the endless almond, beside broggle and millet
+            TQGameScreen game = Warp(NewGame(), 29, 21, 15, 11, quiet: true); // on the endless almond, beside broggle and millet
             game.GameData.GaldelioMaxHealth = 10;
             game.GameData.GaldelioHealth = 1;
             Run(game, 2);
@@ -74,7 +120,7 @@ namespace RenbeZo.Tests
         [Fact]
         public void TheSwitchFlipsItsGateOnTheMapAndMinimap()
         {
-            TQGameScreen game = Quiet(Warp(NewGame(), 28, 21, 6, 11));
+            TQGameScreen game = Warp(NewGame(), 28, 21, 6, 11, quiet: true);
             Run(game, 24, GameKey.Right); // to the switch
             int gate = TileAt(game, 28, 21, 11, 11);
             byte minimap = game.GameData.Minimap[28 * 16 + 11, 21 * 16 + 11];
@@ -87,7 +133,7 @@ namespace RenbeZo.Tests
         [Fact]
         public void TheElevatorCarriesGaldelioToItsOtherEnd()
         {
-            TQGameScreen game = Quiet(Warp(NewGame(), 30, 21, 1, 11));
+            TQGameScreen game = Warp(NewGame(), 30, 21, 1, 11, quiet: true);
             Run(Press(game, GameKey.Up), 160);
             Assert.Equal(PixelY(21, 4), game.PlayerGaldelio.Y);
             Assert.False(game.PlayerGaldelio.IsInElevator);
@@ -129,8 +175,8 @@ namespace RenbeZo.Tests
         {
             DeleteSave();
             TQGameScreen game = Warp(NewGame(), 31, 21, 1, 11);
-            Run(game, 44, GameKey.Right); // onto the trigger
-            Run(game, 2);
+            for (int i = 0; i < 150 && game.Boss == null; i++)
+                Run(game, 1, GameKey.Right); // towards the trigger
             Assert.IsType<GhoydraObject>(game.Boss);
             Assert.Equal("mrguy", TQAudio.CurrentMusic);
 
@@ -149,7 +195,7 @@ namespace RenbeZo.Tests
         public void OnlyHighJumpClearsTheWallBeforeTheTiellet()
         {
             int wallLeft = (33 * 16 + 2) * 16;
-            TQGameScreen game = Quiet(Warp(NewGame(), 33, 21, 0, 11));
+            TQGameScreen game = Warp(NewGame(), 33, 21, 0, 11, quiet: true);
             Run(game, 60, GameKey.Right, GameKey.Jump);
             Assert.True(game.PlayerGaldelio.X < wallLeft);
 
@@ -172,7 +218,7 @@ namespace RenbeZo.Tests
         [Fact]
         public void LeavingTheWorldLeadsToGameOverThenTheTitle()
         {
-            TQGameScreen game = Warp(NewGame(), 30, 21, 10, 11);
+            TQGameScreen game = Warp(NewGame(), 30, 21, 10, 11, quiet: true);
             Run(game, 10, GameKey.Right);
             TQScreen screen = RunUntil<TQGameOverScreen>(game, 1500);
             Assert.True(game.ActiveGaldelioHealthIsZero);
@@ -184,7 +230,7 @@ namespace RenbeZo.Tests
         [Fact]
         public void BreathRunsOutUnderWater()
         {
-            TQGameScreen game = Quiet(Warp(NewGame(), 29, 21, 8, 13));
+            TQGameScreen game = Warp(NewGame(), 29, 21, 8, 13, quiet: true);
             Assert.True(game.PlayerGaldelio.IsUnderwater);
             Run(game, 200);
             Assert.Equal(0, game.PlayerGaldelio.CurrentBreath);
@@ -205,20 +251,37 @@ namespace RenbeZo.Tests
         [Fact]
         public void AStrongBiteAndAStompBreakCrackedBlocks()
         {
-            TQGameScreen game = Quiet(Warp(NewGame(), 26, 21, 11, 11));
+            TQGameScreen game = Warp(NewGame(), 26, 21, 11, 11, quiet: true);
             game.GameData.Powerups[PowerupType.StrongBite] = true;
             int block = TileAt(game, 26, 21, 13, 11);
             Run(game, 10, GameKey.Right);
             Run(Press(game, GameKey.Bite), 10);
             Assert.Equal(block ^ 16, TileAt(game, 26, 21, 13, 11));
 
-            game = Quiet(Warp(game, 29, 21, 14, 11));
+            game = Warp(game, 29, 21, 14, 11, quiet: true);
             game.GameData.Powerups[PowerupType.Stomp] = true;
             block = TileAt(game, 29, 21, 14, 12);
             Run(game, 8, GameKey.Jump);
             Run(game, 2, GameKey.Down, GameKey.Bite);
             Run(game, 20);
             Assert.Equal(block ^ 16, TileAt(game, 29, 21, 14, 12));
+        }
+
+        [Fact]
+        public void TutorialHintsShowAndTheCardElevatorOpensItsStop()
+        {
+            TQScreen screen = Run(new TQGameScreen(false, 3), 1);
+            var game = Assert.IsType<TQGameScreen>(screen);
+            Assert.True(game.GameData.Powerups[PowerupType.ElevatorCard]);
+            game = Warp(game, 32, 18, 3, 11, quiet: true);
+            Assert.IsType<TQMessagePopup>(Run(game, 6, GameKey.Right)); // the switch hint
+            Assert.True(game.GameData.Switches[155]);
+
+            game = Warp(Assert.IsType<TQGameScreen>(RunUntil<TQGameScreen>(game, 40)), 33, 18, 8, 11, quiet: true);
+            int stop = TileAt(game, 33, 18, 8, 3);
+            Assert.IsType<TQMessagePopup>(RunUntil<TQMessagePopup>(Press(game, GameKey.Up), 200)); // popup 16
+            Assert.Equal(stop ^ 16, TileAt(game, 33, 18, 8, 3));
+            Assert.Equal(PixelY(18, 3), game.PlayerGaldelio.Y);
         }
 
         [Fact]
