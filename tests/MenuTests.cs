@@ -29,6 +29,21 @@ namespace RenbeZo.Tests
         }
 
         [Fact]
+        public void OpeningSplashesSkipOnConfirmAfter15FramesThenShowTheTitle()
+        {
+            TQScreen splash = new TQSplashScreen(true);
+            Assert.Equal("tielmod", TQAudio.CurrentMusic);
+            TQScreen screen = Run(Press(Run(splash, 5), GameKey.MenuConfirm), 30);
+            Assert.Same(splash, screen); // too early: not skipped
+
+            screen = Run(Press(screen, GameKey.MenuConfirm), 20);
+            Assert.IsType<TQSplashScreen>(screen);
+            Assert.NotSame(splash, screen); // the second splash
+            screen = Run(Press(Run(screen, 15), GameKey.MenuConfirm), 20);
+            Assert.IsType<TQTitleScreen>(ParentOf(screen));
+        }
+
+        [Fact]
         public void TitleContinueIsDisabledWithoutASaveAndLoadsOne()
         {
             DeleteSave();
@@ -183,6 +198,14 @@ namespace RenbeZo.Tests
             Assert.Equal((320, 180, (short)32), (BitConverter.ToInt32(bmp, 18), BitConverter.ToInt32(bmp, 22), BitConverter.ToInt16(bmp, 28)));
             Assert.Equal(54 + 320 * 180 * 4, bmp.Length);
             File.Delete(shot);
+
+            DeleteSave();
+            Assert.Same(game, Pick(debug, 1)); // Save, and the menu closes
+            game.GameData.Feathers = 9;
+            var loaded = Assert.IsType<TQGameScreen>(Pick(Press(game, GameKey.Debug), 7));
+            Assert.NotSame(game, loaded);
+            Assert.Equal((0, 4), (loaded.GameData.Feathers, loaded.GameData.GaldelioMaxHealth));
+            DeleteSave();
         }
 
         [Fact]

@@ -232,6 +232,7 @@ namespace RenbeZo.Tests
         {
             TQGameScreen game = Warp(NewGame(), 29, 21, 8, 13, quiet: true);
             Assert.True(game.PlayerGaldelio.IsUnderwater);
+            Assert.Equal("water", TQAudio.CurrentMusic);
             Run(game, 200);
             Assert.Equal(0, game.PlayerGaldelio.CurrentBreath);
             Assert.True(game.GameData.GaldelioHealth < TQGameData.INITIAL_HEALTH);
