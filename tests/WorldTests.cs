@@ -228,14 +228,22 @@ namespace RenbeZo.Tests
         }
 
         [Fact]
-        public void BreathRunsOutUnderWater()
+        public void BreathRunsOutUnderWaterAndTheSpawnersBigBubblesRestoreIt()
         {
-            TQGameScreen game = Warp(NewGame(), 29, 21, 8, 13, quiet: true);
+            TQGameScreen game = Warp(NewGame(), 29, 21, 7, 13, quiet: true); // above the bubble spawner
             Assert.True(game.PlayerGaldelio.IsUnderwater);
             Assert.Equal("water", TQAudio.CurrentMusic);
-            Run(game, 200);
+            for (int i = 0; i < 200 && game.PlayerGaldelio.CurrentBreath > 0; i++)
+                Run(game, 1);
+            Run(game, 20);
             Assert.Equal(0, game.PlayerGaldelio.CurrentBreath);
-            Assert.True(game.GameData.GaldelioHealth < TQGameData.INITIAL_HEALTH);
+            Assert.Equal(TQGameData.INITIAL_HEALTH - 1, game.GameData.GaldelioHealth); // drowning hurts
+
+            game.GameData.Powerups[PowerupType.Swim] = true; // big bubbles come with swimming
+            for (int i = 0; i < 150 && game.PlayerGaldelio.CurrentBreath == 0; i++)
+                Run(game, 1);
+            Assert.Equal(GaldelioObject.GALDELIO_BREATH_CAPACITY, game.PlayerGaldelio.CurrentBreath);
+            Assert.True(game.PlayerGaldelio.IsUnderwater);
         }
 
         [Fact]
