@@ -180,7 +180,13 @@ namespace RenbeZo.Tests
             Assert.IsType<GhoydraObject>(game.Boss);
             Assert.Equal("mrguy", TQAudio.CurrentMusic);
 
-            game.Boss.Damage(game.Boss.MaxHealth, true, true);
+            BaseGameEnemy ghoydra = game.Boss;
+            game.PlayerGaldelio.X = ghoydra.X - 25;
+            game.PlayerGaldelio.Y = ghoydra.Y;
+            Run(game, 1, GameKey.Right, GameKey.Bite);
+            Assert.Equal(ghoydra.MaxHealth - 1, ghoydra.Health); // a bite hurts it
+
+            ghoydra.Damage(ghoydra.Health, true, true);
             Assert.True(game.GameData.Bosses[0]);
             Assert.Contains(game.NewObjects, o => o is PickupObject p && p.Powerup == PowerupType.HighJump);
             RunUntil<TQGameScreen>(Run(game, 200), 100);
