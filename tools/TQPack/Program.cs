@@ -1,5 +1,5 @@
 // TQPack: writes tq.bin, the game's asset archive, from the plain text sources in data/.
-// Usage: TQPack <data folder> <tq.bin>. It writes the layouts that the game's readers read (see the README).
+// Usage: TQPack <data folder> <tq.bin>. It writes the layouts that the game's readers in src/ read (TQData, TQBmp, TQFont, TQTexts, SpriteBanks, TQTileProperties, TQMapSegment, TQAudio, TQHelpPages).
 using System.IO.Compression;
 using System.Text;
 
