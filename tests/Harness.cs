@@ -82,7 +82,7 @@ namespace RenbeZo.Tests
         public static TQGameScreen NewGame()
         {
             TQScreen screen = new TQGameScreen(false);
-            for (int i = 0; i < 20 && !(screen is TQGameScreen && i > 0 && screen.FrameCount > 2); i++)
+            for (int i = 0; i < 20 && !(i > 0 && screen is TQGameScreen); i++)
                 screen = Press(Run(screen, 30), GameKey.MenuConfirm);
             return Assert.IsType<TQGameScreen>(screen);
         }
