@@ -171,28 +171,50 @@ namespace RenbeZo.Tests
         }
 
         [Fact]
-        public void DefeatingGhoydraSetsItsFlagAndDropsHighJump()
+        public void GhoydraLandsOnItsPlatformWhereBitesDefeatItAndItDropsHighJump()
         {
             DeleteSave();
             TQGameScreen game = Warp(NewGame(), 31, 21, 1, 11);
+            typeof(TQGameScreen).GetField("RNG").SetValue(game, new System.Random(1)); // the fight as one played, the same each run
+            GaldelioObject galdelio = game.PlayerGaldelio;
             for (int i = 0; i < 150 && game.Boss == null; i++)
-                Run(game, 1, GameKey.Right); // towards the trigger
+                Run(game, 1, GameKey.Right); // to the trigger
             Assert.IsType<GhoydraObject>(game.Boss);
             Assert.Equal("mrguy", TQAudio.CurrentMusic);
+            Run(game, 6, GameKey.Right);
+            Run(game, 30, GameKey.Jump); // up onto the lake's platform
+            Run(game, 40);
+            Assert.Equal(PixelY(21, 8), galdelio.Y);
 
             BaseGameEnemy ghoydra = game.Boss;
-            game.PlayerGaldelio.X = ghoydra.X - 25;
-            game.PlayerGaldelio.Y = ghoydra.Y;
-            Run(game, 1, GameKey.Right, GameKey.Bite);
-            Assert.Equal(ghoydra.MaxHealth - 1, ghoydra.Health); // a bite hurts it
-
-            ghoydra.Damage(ghoydra.Health, true, true);
+            game.GameData.GaldelioMaxHealth = game.GameData.GaldelioHealth = 10;
+            int middle = PixelX(31, 15), landedAt = -1;
+            bool bitLastFrame = false;
+            for (int i = 0; i < 12000 && !game.GameData.Bosses[0]; i++)
+            {
+                // a player in the middle of the platform: turns to Ghoydra and bites it when it comes near
+                int dx = ghoydra.X - galdelio.X, dy = ghoydra.Y - galdelio.Y;
+                if (landedAt < 0 && dy == 0 && ghoydra.SpriteBankName == "GHOYDRA_BODY_WALK")
+                    landedAt = i;
+                var keys = new System.Collections.Generic.List<GameKey>();
+                if (System.Math.Abs(dx) > 60 && System.Math.Abs(galdelio.X - middle) > 8)
+                    keys.Add(galdelio.X < middle ? GameKey.Right : GameKey.Left);
+                else if ((dx > 0) == galdelio.Flipped && System.Math.Abs(dx) > 20)
+                    keys.Add(dx > 0 ? GameKey.Right : GameKey.Left);
+                bool near = (landedAt >= 0 && dy == 0 && System.Math.Abs(dx) < 48) || (System.Math.Abs(dx) < 36 && dy > -12 && dy < 24);
+                if (near && !bitLastFrame)
+                    keys.Add(GameKey.Bite);
+                bitLastFrame = keys.Contains(GameKey.Bite);
+                Run(game, 1, keys.ToArray());
+            }
+            Assert.InRange(landedAt, 0, 900); // its own flight brings it down onto the platform
             Assert.True(game.GameData.Bosses[0]);
             Assert.Contains(game.NewObjects, o => o is PickupObject p && p.Powerup == PowerupType.HighJump);
             RunUntil<TQGameScreen>(Run(game, 200), 100);
             Assert.Null(game.Boss);
+            Assert.False(game.ActiveGaldelioHealthIsZero);
 
-            game.ApplyWarp(new GaldelioLocation { MapID = MapID(31, 21), X = 15, Y = 8 }); // on the lake's platform, under the pickup
+            game.ApplyWarp(new GaldelioLocation { MapID = MapID(31, 21), X = 15, Y = 8 }); // under the pickup
             Assert.IsType<TQMessagePopup>(RunUntil<TQMessagePopup>(game, 100));
             Assert.True(game.GameData.Powerups[PowerupType.HighJump]);
         }
@@ -250,6 +272,23 @@ namespace RenbeZo.Tests
                 Run(game, 1);
             Assert.Equal(GaldelioObject.GALDELIO_BREATH_CAPACITY, game.PlayerGaldelio.CurrentBreath);
             Assert.True(game.PlayerGaldelio.IsUnderwater);
+        }
+
+        [Fact]
+        public void WithoutSwimGaldelioWadesThroughThePoolAndJumpsOutOnItsEastShore()
+        {
+            TQGameScreen game = Warp(NewGame(), 29, 21, 1, 11, quiet: true);
+            int leastBreath = GaldelioObject.GALDELIO_BREATH_CAPACITY;
+            for (int i = 0; i < 240 && game.PlayerGaldelio.X < PixelX(29, 13); i++)
+            {
+                Run(game, 1, i % 20 < 10 ? new[] { GameKey.Right, GameKey.Jump } : new[] { GameKey.Right });
+                leastBreath = System.Math.Min(leastBreath, game.PlayerGaldelio.CurrentBreath);
+            }
+            Run(game, 30);
+            Assert.True(game.PlayerGaldelio.X >= PixelX(29, 13));
+            Assert.Equal(PixelY(21, 11), game.PlayerGaldelio.Y); // on the ground of the east shore
+            Assert.True(leastBreath > 0);
+            Assert.Equal(TQGameData.INITIAL_HEALTH, game.GameData.GaldelioHealth);
         }
 
         [Fact]
