@@ -33,6 +33,15 @@ namespace RenbeZo.Tests
             Assert.Equal(7, TQFont.GetTextWidth("II"));
             Assert.Equal(11, TQFont.GetTextWidth("I I"));
             Assert.Equal(0, TQFont.GetTextWidth(""));
+
+            // a '.' after a descender does not tuck under it: the measured width covers every drawn letter
+            var drawn = new TQBmp(40, 12);
+            TQFont.DrawText("map.", drawn, new Microsoft.Xna.Framework.Point(0, 0));
+            int extent = 0;
+            for (int y = 0; y < drawn.Height; y++)
+                for (int x = 0; x < drawn.Width; x++)
+                    if (drawn[x, y] != 0) extent = System.Math.Max(extent, x + 1);
+            Assert.True(TQFont.GetTextWidth("map.") >= extent);
         }
 
         [Fact]

@@ -60,6 +60,18 @@ namespace RenbeZo.Tests
         }
 
         [Fact]
+        public void AClickOnTheGreyedContinueDoesNothing()
+        {
+            DeleteSave();
+            int itemHeight = TQFont.CHARACTER_HEIGHT + 2, top = 90 - (5 * itemHeight - 4) / 2 - 1;
+            TQInput.LastTouchPoint = new Microsoft.Xna.Framework.Point(160, top + itemHeight + itemHeight / 2); // on Continue
+            TQScreen screen = Press(Press(Title(), GameKey.Touch), GameKey.Touch); // selects it, then clicks it again
+            Assert.IsType<TQMenuPopup>(screen);
+            Assert.IsType<TQTitleScreen>(ParentOf(screen));
+            Assert.IsType<TQSplashScreen>(Pick(Press(screen, GameKey.Up), 0)); // Continue was selected: New Game lies above it
+        }
+
+        [Fact]
         public void TitleItemsStartAGameATutorialAndQuit()
         {
             Assert.IsType<TQSplashScreen>(Pick(Title(), 0));

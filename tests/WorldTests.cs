@@ -171,6 +171,23 @@ namespace RenbeZo.Tests
         }
 
         [Fact]
+        public void AWeakScreamKnocksBackAGreyRatOnTheSameGround()
+        {
+            TQGameScreen game = Warp(NewGame(), 27, 21, 5, 11);
+            game.GameData.GaldelioMaxHealth = game.GameData.GaldelioHealth = 10;
+            RodentObject rat = Objects(game).OfType<RodentObject>().Single(r => r.BestiaryID == 2);
+            bool knockedBack = false;
+            for (int i = 0; i < 15 && !knockedBack; i++) // one scream, while the rat runs on the ground
+            {
+                game.PlayerGaldelio.X = rat.X - 30;
+                game.PlayerGaldelio.Y = rat.Y;
+                Run(game, 1, i == 0 ? new[] { GameKey.Scream, GameKey.Right } : new[] { GameKey.Right });
+                knockedBack = rat.IsInKnockback;
+            }
+            Assert.True(knockedBack);
+        }
+
+        [Fact]
         public void GhoydraLandsOnItsPlatformWhereBitesDefeatItAndItDropsHighJump()
         {
             DeleteSave();

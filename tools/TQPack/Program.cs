@@ -134,6 +134,8 @@ static class Program
     // ---- font: glyphs of chars 33..126 from font.txt, then the fallback and 8 special glyphs as boxes
 
     const int GLYPH_HEIGHT = 9;
+    // the metrics' three bands (TQFont's top, middle, bottom): the ascenders, the body down to the baseline, the descenders
+    static readonly int[] BAND_ROWS = { 0, 2, 7, GLYPH_HEIGHT };
 
     static byte[] Font(List<(string, Bmp)> bitmaps)
     {
@@ -164,7 +166,7 @@ static class Program
             for (int band = 0; band < 3; band++)
             {
                 int left = 8, right = -1;
-                for (int y = band * 3; y < band * 3 + 3; y++)
+                for (int y = BAND_ROWS[band]; y < BAND_ROWS[band + 1]; y++)
                     for (int x = 0; x < 8; x++)
                         if (order[n].Get(x, y) != 0) { left = Math.Min(left, x); right = Math.Max(right, x); }
                 metrics.WriteByte((byte)(right < 0 ? 0 : left));

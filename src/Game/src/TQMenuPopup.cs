@@ -164,7 +164,7 @@ namespace renbezo
             {
                 if (itemRect.Contains(point))
                 {
-                    if (_SelectionIndex == i)
+                    if (_SelectionIndex == i && Options[i].Enabled)
                         ConfirmOption();
                     else
                         SetSelectedOption(i);
