@@ -164,7 +164,7 @@ namespace RenbeZo.Tests
             Assert.IsType<TQHelpScreen>(help);
             help.Render();
             byte[] birds = Pixels(help.Canvas);
-            Assert.Equal(2, help.Canvas[50, 55]); // the duck is not in the bestiary: no picture
+            Assert.Equal(2, help.Canvas[78, 55]); // the duck is not in the bestiary: no picture
 
             Assert.All(birds, pixel => Assert.True(pixel < 128)); // palette colours only
 
@@ -184,7 +184,7 @@ namespace RenbeZo.Tests
             seen.SaveGame();
             help = Pick(Pick(Title(), 3), 2);
             help.Render();
-            Assert.Equal(117, help.Canvas[50, 55]);
+            Assert.Equal(117, help.Canvas[78, 55]);
             DeleteSave();
         }
 
