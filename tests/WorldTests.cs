@@ -52,6 +52,8 @@ namespace RenbeZo.Tests
             game = Warp(game, 27, 21, 3, 11, quiet: true);
             Run(game, 40, GameKey.Jump);
             Assert.True(game.PlayerGaldelio.Y < PixelY(21, 5)); // the updraft lifts her far above a jump
+            Run(game, 110, GameKey.Jump);
+            Assert.True(game.PlayerGaldelio.Y > 21 * 256); // but not out of the world's top
         }
 
         [Fact]
