@@ -239,6 +239,17 @@ namespace RenbeZo.Tests
         }
 
         [Fact]
+        public void GhoydrasLakeIsOpenWaterUnderItsWholeSwoop()
+        {
+            // a swoop ends 96 px either side of Ghoydra's spawn (Ghoydra.UpdateSwoop) and it falls from there, 19 px wide each side
+            TQGameScreen game = NewGame();
+            int spawnX = PixelX(31, 15);
+            for (int x = spawnX - 96 - 19; x <= spawnX + 96 + 19; x++)
+                for (int tileY = 12; tileY <= 14; tileY++)
+                    Assert.Equal(TileProperty.Water, game.Map.GetTilePropertyByPixel(new Microsoft.Xna.Framework.Point(x, PixelY(21, tileY))));
+        }
+
+        [Fact]
         public void OnlyHighJumpClearsTheWallBeforeTheTiellet()
         {
             int wallLeft = (33 * 16 + 2) * 16;
