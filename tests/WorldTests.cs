@@ -229,12 +229,13 @@ namespace RenbeZo.Tests
             Assert.InRange(landedAt, 0, 900); // its own flight brings it down onto the platform
             Assert.True(game.GameData.Bosses[0]);
             Assert.Contains(game.NewObjects, o => o is PickupObject p && p.Powerup == PowerupType.HighJump);
-            RunUntil<TQGameScreen>(Run(game, 200), 100);
+            TQScreen screen = RunUntil<TQGameScreen>(Run(game, 200), 100);
             Assert.Null(game.Boss);
             Assert.False(game.ActiveGaldelioHealthIsZero);
 
-            game.ApplyWarp(new GaldelioLocation { MapID = MapID(31, 21), X = 15, Y = 8 }); // under the pickup
-            Assert.IsType<TQMessagePopup>(RunUntil<TQMessagePopup>(game, 100));
+            for (int i = 0; i < 200 && !(screen is TQMessagePopup); i++) // to the pickup, which falls over the middle of the lake
+                screen = Run(game, 1, galdelio.X < PixelX(31, 15) ? GameKey.Right : GameKey.Left);
+            Assert.IsType<TQMessagePopup>(screen);
             Assert.True(game.GameData.Powerups[PowerupType.HighJump]);
         }
 
