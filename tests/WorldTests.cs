@@ -206,7 +206,7 @@ namespace RenbeZo.Tests
             Assert.Equal(PixelY(21, 8), galdelio.Y);
 
             BaseGameEnemy ghoydra = game.Boss;
-            game.GameData.GaldelioMaxHealth = game.GameData.GaldelioHealth = 10;
+            game.GameData.GaldelioMaxHealth = game.GameData.GaldelioHealth = 10; // this player does not dodge the honks
             int middle = PixelX(31, 15), landedAt = -1;
             bool bitLastFrame = false;
             for (int i = 0; i < 12000 && !game.GameData.Bosses[0]; i++)
