@@ -193,8 +193,9 @@ namespace RenbeZo.Tests
         public void GhoydraLandsOnItsPlatformWhereBitesDefeatItAndItDropsHighJump()
         {
             DeleteSave();
-            TQGameScreen game = Warp(NewGame(), 31, 21, 1, 11);
+            TQGameScreen game = NewGame();
             typeof(TQGameScreen).GetField("RNG").SetValue(game, new System.Random(1)); // the fight as one played, the same each run
+            game = Warp(game, 31, 21, 1, 11);
             GaldelioObject galdelio = game.PlayerGaldelio;
             for (int i = 0; i < 150 && game.Boss == null; i++)
                 Run(game, 1, GameKey.Right); // to the trigger
@@ -234,7 +235,7 @@ namespace RenbeZo.Tests
             Assert.False(game.ActiveGaldelioHealthIsZero);
 
             for (int i = 0; i < 200 && !(screen is TQMessagePopup); i++) // to the pickup, which falls over the middle of the lake
-                screen = Run(game, 1, galdelio.X < PixelX(31, 15) ? GameKey.Right : GameKey.Left);
+                screen = Run(game, 1, galdelio.X < middle ? GameKey.Right : GameKey.Left);
             Assert.IsType<TQMessagePopup>(screen);
             Assert.True(game.GameData.Powerups[PowerupType.HighJump]);
         }
