@@ -35,6 +35,7 @@ namespace RenbeZo.Tests
                 TQInput.Update(() => keys);
                 screen = TQGame.Step(screen);
                 TQAudio.PopSounds();
+                Microsoft.Xna.Framework.FrameworkDispatcher.Update(); // as MonoGame's Game does each frame: frees the sounds that have ended
             }
             return screen;
         }

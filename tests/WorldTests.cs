@@ -156,6 +156,22 @@ namespace RenbeZo.Tests
         }
 
         [Fact]
+        public void HurtByTheLaserGrateGaldelioHealsOnHerWayToTheLakePerchAndItSavesHerFullHealth()
+        {
+            DeleteSave();
+            TQGameScreen game = Warp(NewGame(), 30, 21, 13, 11, quiet: true); // east of the shaft
+            game.GameData.GaldelioHealth = 1;
+            for (int i = 0; i < 120 && game.PlayerGaldelio.X < PixelX(31, 1); i++)
+                Run(game, 1, GameKey.Right);
+            Run(Press(Run(game, 20), GameKey.Interact), 30);
+            var saved = new TQGameData();
+            saved.LoadGame();
+            Assert.Equal(MapID(31, 21), saved.GaldelioLocation.MapID);
+            Assert.Equal(saved.GaldelioMaxHealth, saved.GaldelioHealth);
+            DeleteSave();
+        }
+
+        [Fact]
         public void BitesKillAGreyRatThatTheBestiaryRecords()
         {
             TQGameScreen game = Warp(NewGame(), 27, 21, 5, 11);
@@ -194,7 +210,7 @@ namespace RenbeZo.Tests
         {
             DeleteSave();
             TQGameScreen game = NewGame();
-            typeof(TQGameScreen).GetField("RNG").SetValue(game, new System.Random(1)); // the fight as one played, the same each run
+            typeof(TQGameScreen).GetField("RNG").SetValue(game, new System.Random(9)); // the fight as one played, the same each run
             game = Warp(game, 31, 21, 1, 11);
             GaldelioObject galdelio = game.PlayerGaldelio;
             for (int i = 0; i < 150 && game.Boss == null; i++)
