@@ -503,7 +503,7 @@ internal class MapManager {
         }
         Point p = this.TileToSegment( this.PixelToTile( pix.Value ) );
         if( !forceResult ) {
-            if( Math.Abs( this._CenterPoint.X - p.X ) > MapManager.KEEP_ACTIVE_HORIZONTAL_RANGE || Math.Abs( this._CenterPoint.Y - p.Y ) > MapManager.KEEP_ACTIVE_HORIZONTAL_RANGE ) {
+            if( Math.Abs( this._CenterPoint.X - p.X ) > MapManager.KEEP_ACTIVE_HORIZONTAL_RANGE || Math.Abs( this._CenterPoint.Y - p.Y ) > MapManager.KEEP_ACTIVE_VERTICAL_RANGE ) {
                 return null;
             }
         }
@@ -527,11 +527,11 @@ internal class MapManager {
         Int32 tiw = TQMapSegment.MapWidth * TQMapTile.TILES_PER_SEGMENT;
         Int32 tih = TQMapSegment.MapHeight * TQMapTile.TILES_PER_SEGMENT;
         for( Int32 y = tileViewRect.Top; y < tileViewRect.Bottom; ++y ) {
-            if( y <= 0 || y >= tih ) {
+            if( y < 0 || y >= tih ) {
                 continue;
             }
             for( Int32 x = tileViewRect.Left; x < tileViewRect.Right; ++x ) {
-                if( x <= 0 || x >= tiw ) {
+                if( x < 0 || x >= tiw ) {
                     continue;
                 }
                 this.__WholeMap[x, y] = this.GetTileIndexByTile( new Point( x, y ) );

@@ -18,6 +18,13 @@ namespace RenbeZo.Tests
         }
 
         [Fact]
+        public void AMissingBitmapOrFileIsAnErrorNotAHang()
+        {
+            foreach (System.Action load in new System.Action[] { () => new TQBmp("nosuch"), () => TQData.GetFile("nosuch") })
+                Assert.ThrowsAny<System.Exception>(() => System.Threading.Tasks.Task.Run(load).Wait(5000));
+        }
+
+        [Fact]
         public void SpriteBankFoundByNameLongerThan20Chars()
         {
             TQSpriteBank bank = SpriteBanks.GetBank("GALDELIO_SCREAM_AERIAL");

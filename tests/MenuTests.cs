@@ -94,6 +94,15 @@ namespace RenbeZo.Tests
             screen = Press(Press(screen, GameKey.Left), GameKey.MenuConfirm);
             screen = RunUntil<TQMenuPopup>(screen, 100);
             Assert.IsType<TQTitleScreen>(ParentOf(screen));
+
+            // a question shorter than its options: a click on the No drawn (selected, in red) answers it
+            bool? answer = null;
+            TQScreen question = Press(new TQYesNoPopup(NewGame(), "Quit?", value => answer = value), GameKey.Right);
+            question.Render();
+            TQInput.LastTouchPoint = (from x in Enumerable.Range(0, 320) from y in Enumerable.Range(0, 180)
+                                      where question.Canvas[x, y] == 73 select new Microsoft.Xna.Framework.Point(x, y)).First();
+            Press(question, GameKey.Touch);
+            Assert.Equal(false, answer);
         }
 
         [Fact]

@@ -126,10 +126,12 @@ namespace RenbeZo.Tests
             Run(game, 24, GameKey.Right); // to the switch
             int gate = TileAt(game, 28, 21, 11, 11);
             byte minimap = game.GameData.Minimap[28 * 16 + 11, 21 * 16 + 11];
+            byte switchDot = game.GameData.Minimap[28 * 16 + 9, 21 * 16 + 11]; // a box on the sky: the minimap blends its colours
             Run(Press(game, GameKey.Up), 30);
             Assert.True(game.GameData.Switches[2]);
             Assert.Equal(gate ^ 16, TileAt(game, 28, 21, 11, 11));
             Assert.NotEqual(minimap, game.GameData.Minimap[28 * 16 + 11, 21 * 16 + 11]);
+            Assert.NotEqual(switchDot, game.GameData.Minimap[28 * 16 + 9, 21 * 16 + 11]);
         }
 
         [Fact]
@@ -224,7 +226,8 @@ namespace RenbeZo.Tests
 
             BaseGameEnemy ghoydra = game.Boss;
             game.GameData.GaldelioMaxHealth = game.GameData.GaldelioHealth = 10; // this player does not dodge the honks
-            int middle = PixelX(31, 15), landedAt = -1;
+            int middle = PixelX(31, 15), landedAt = -1, mostHonks = 0;
+            var honksThisPause = typeof(GhoydraObject).GetField("_HonksThisPause", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
             bool bitLastFrame = false;
             for (int i = 0; i < 12000 && !game.GameData.Bosses[0]; i++)
             {
@@ -242,8 +245,10 @@ namespace RenbeZo.Tests
                     keys.Add(GameKey.Bite);
                 bitLastFrame = keys.Contains(GameKey.Bite);
                 Run(game, 1, keys.ToArray());
+                mostHonks = System.Math.Max(mostHonks, (int)honksThisPause.GetValue(ghoydra));
             }
             Assert.InRange(landedAt, 0, 900); // its own flight brings it down onto the platform
+            Assert.InRange(mostHonks, 1, 3); // its volleys in a pause are counted against its cap
             Assert.True(game.GameData.Bosses[0]);
             Assert.Contains(game.NewObjects, o => o is PickupObject p && p.Powerup == PowerupType.HighJump);
             TQScreen screen = RunUntil<TQGameScreen>(Run(game, 200), 100);

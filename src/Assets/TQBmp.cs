@@ -280,6 +280,7 @@ namespace renbezo
     // Note - calling this assumes the resulting image to be greater than 4x4 in size
     public byte GetAreaColor(Rectangle region, double targetFactor = -1)
     {
+      if (!_PaletteLoaded) LoadPalette();
       if (targetFactor < 0) targetFactor = AREA_TARGET_FACTOR;
       int pixCount = region.Width * region.Height;
       int[] pixColors = new int[128];
@@ -414,6 +415,7 @@ namespace renbezo
     // Copy a bitmap to BMP data in a stream.
     public void WriteBmpToStream(Stream stream, byte[] filter)
     {
+      if (!_PaletteLoaded) LoadPalette();
       if (filter == null) filter = TQBmpFilter.DummyFilter;
       filter = TQBmpFilter.MergeFilters(filter, TQBmpFilter.OutputFilter);
       using (Stream bmphdr = TQData.GetFile("bmphead")) {

@@ -23,6 +23,7 @@ namespace renbezo
         
       dataFileStream.Position = 0;
       while (!reader.ReadChars(7).SequenceEqual(name_arr)) {
+        if (dataFileStream.Position >= dataFileStream.Length) throw new System.ArgumentException("No file named " + name.Trim() + " in tq.bin");
         dataFileStream.Seek(4, SeekOrigin.Current);
       }
       int dataPos = reader.ReadInt32();

@@ -368,6 +368,7 @@ namespace renbezo
                     if (_Game.RNG.Next(5) < 3 || _RandomPauses >= RandomPauseCap)
                     {
                         DirectionalHonks(playerBeyondSwoopable);
+                        _HonksThisPause++;
                         _PauseTime = PAUSE_DURATION;
                         return;
                     }

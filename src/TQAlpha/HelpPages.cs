@@ -28,6 +28,7 @@ namespace renbezo
 		public static void LoadPages()
 		{
 			_Pages.Clear();
+			MenuPages.Clear();
 			using (Stream fs = TQData.GetFile("help"))
 			using (BinaryReader f = new BinaryReader(fs, System.Text.Encoding.ASCII))
 			{

@@ -111,11 +111,11 @@ namespace renbezo
 				}
 				return;
 			}
-			double pacingDirectly = (double)movementY / movementX;
+			double pacingDirectly = (double)Math.Abs(movementY) / movementX;
 			while(movementX != 0 || movementY != 0)
 			{
 				if(movementX != 0 &&
-					((double)movementY / movementX > pacingDirectly || movementY == 0))
+					((double)Math.Abs(movementY) / movementX < pacingDirectly || movementY == 0))
 				{
 					MoveStepHorizontal(signX);
 					movementX--;

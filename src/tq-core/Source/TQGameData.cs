@@ -200,6 +200,7 @@ namespace renbezo
 				return;
 			}
 
+			ClearData(); // the lists and warp slots are added to below
 			using(Stream stream = new FileStream(SaveFileName, FileMode.Open))
 			{
 				using(BinaryReader reader = new BinaryReader(stream))

@@ -135,6 +135,7 @@ namespace renbezo
         {
             if (CheckSolidAlongEdge(SolidityCheckEdge.Bottom) && _FallTimer >= 0) // hit ground
             {
+                if (_FallTimer > 0) _WalkOffEdge = false; // landed: the next ledge is judged anew
                 _FallTimer = 0;
                 _SuspendHorizontalUntilLand = false;
                 return 0;

@@ -50,12 +50,12 @@ namespace renbezo
                     return (FrameCount / 4) % 2;
                 }
 
-                if (_ExplodeFrame <= 6)
+                if (_ExplodeFrame <= EXPLODE_FRAME_DURATION)
                 {
                     return 3; // explode, big
                 }
 
-                if (_ExplodeFrame <= 9)
+                if (_ExplodeFrame <= EXPLODE_FRAME_DURATION * 2)
                 {
                     return 2; // explode, small
                 }

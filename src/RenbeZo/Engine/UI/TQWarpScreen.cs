@@ -129,7 +129,7 @@ namespace renbezo
             if (TQInput.State[GameKey.Left] == GameKeyState.Press)
             {
                 if (_Selection == 0)
-                    _Selection = _HorzWarps - 1;
+                    _Selection = Math.Min(_HorzWarps, _Options.Count) - 1;
                 else if (_Selection == _HorzWarps)
                     _Selection = _Options.Count - 1;
                 else
@@ -141,7 +141,7 @@ namespace renbezo
                 if (_Selection == _HorzWarps - 1)
                     _Selection = 0;
                 else if (_Selection == _Options.Count - 1)
-                    _Selection = _HorzWarps;
+                    _Selection = Math.Min(_HorzWarps, _Options.Count - 1);
                 else
                     _Selection++;
                 RegisterSelectionChange();

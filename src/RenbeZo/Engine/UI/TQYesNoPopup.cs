@@ -36,7 +36,7 @@ namespace renbezo
         protected override Rectangle CalculateBoundsForText()
         {
             var r = base.CalculateBoundsForText();
-            int optionWidth = Math.Max(TQFont.GetTextWidth(_YesText), TQFont.GetTextWidth(_NoText));
+            int optionWidth = Math.Max(TQFont.GetTextWidth(aw["GENERAL_YES"]), TQFont.GetTextWidth(aw["GENERAL_NO"])); // the base constructor calls this before _YesText and _NoText are set
             r.Width = Math.Max(r.Width, 60 + optionWidth); 
             r.Height += (TQFont.CHARACTER_HEIGHT + 2) * 2;
             r.X = (320 - r.Width) / 2;
