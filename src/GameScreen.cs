@@ -158,7 +158,7 @@ namespace renbezo
             FadeToScreen = new TQTitleScreen(_TutorialMode ? _TutorialIndex - 1 : -1);
         }
 
-        public TQTexts Texts => aw;
+        public new TQTexts Texts => base.Texts;
 
         GameScreenFadeTarget FadeKind;
         public readonly MapManager Map;

@@ -55,12 +55,12 @@ namespace renbezo
             TQPauseMenuPopup pauseMenu = null;
             List<TQMenuOption> options = new List<TQMenuOption>()
             {
-                new TQMenuOption(aw["PAUSE_RESUME"], () => { Close(); }, TQMenuOptionAftermath.DefaultClose),
-                new TQMenuOption(aw["PAUSE_OPTIONS"], ShowOptionsMenu, TQMenuOptionAftermath.Close),
-                new TQMenuOption(aw["PAUSE_HELP"], () => ShowHelpMenu(), TQMenuOptionAftermath.Close),
-                new TQMenuOption(aw["PAUSE_QUIT"], delegate ()
+                new TQMenuOption(Texts["PAUSE_RESUME"], () => { Close(); }, TQMenuOptionAftermath.DefaultClose),
+                new TQMenuOption(Texts["PAUSE_OPTIONS"], ShowOptionsMenu, TQMenuOptionAftermath.Close),
+                new TQMenuOption(Texts["PAUSE_HELP"], () => ShowHelpMenu(), TQMenuOptionAftermath.Close),
+                new TQMenuOption(Texts["PAUSE_QUIT"], delegate ()
                     {
-                        pauseMenu.NewScreen = new TQYesNoPopup(pauseMenu, aw["PAUSE_QUIT_WARNING"], value =>
+                        pauseMenu.NewScreen = new TQYesNoPopup(pauseMenu, Texts["PAUSE_QUIT_WARNING"], value =>
                         {
                             if (value)
                             {
@@ -152,7 +152,7 @@ namespace renbezo
 
         private void DrawPowerupInfo()
         {
-            TQFont.DrawText(aw["PAUSE_POWERUPS"], Canvas, new Point(120, 98), 58);
+            TQFont.DrawText(Texts["PAUSE_POWERUPS"], Canvas, new Point(120, 98), 58);
 
             PowerupType[] powerups = (PowerupType[])Enum.GetValues(typeof(PowerupType));
 
@@ -172,7 +172,7 @@ namespace renbezo
                 _Spritesheet.DrawRegionTo(Canvas, xPos, yPos, frame.SourceX, frame.SourceY, frame.Width, frame.Height);
             }
             
-            TQFont.DrawText(aw["PAUSE_ITEMS"], Canvas, new Point(264, 98), 58);
+            TQFont.DrawText(Texts["PAUSE_ITEMS"], Canvas, new Point(264, 98), 58);
 
             MiscBitmap.DrawRegionTo(Canvas, 271, 119, 88, 61, 10, 14, BitmapOrientation.Normal, _Game.GameData.Powerups[PowerupType.ElevatorCard] ? null : TQBmpFilter.BlackoutFilter);
             MiscBitmap.DrawRegionTo(Canvas, 290, 114, 80, 61, 8, 24, BitmapOrientation.Normal, _Game.GameData.Powerups[PowerupType.RocketKey] ? null : TQBmpFilter.BlackoutFilter);
@@ -230,9 +230,9 @@ namespace renbezo
             if (showLabel)
             {
                 // flash an Map label
-                int tw = TQFont.GetTextWidth(aw["PAUSE_MAP"]);
+                int tw = TQFont.GetTextWidth(Texts["PAUSE_MAP"]);
                 int ty = 8 + TQFont.CHARACTER_HEIGHT - 2;
-                TQFont.DrawText(aw["PAUSE_MAP"], Canvas, new Point(168, 8), 58, -1);
+                TQFont.DrawText(Texts["PAUSE_MAP"], Canvas, new Point(168, 8), 58, -1);
 
                 // underline it
                 for (int ix = 0; ix < tw; ix++)
@@ -259,7 +259,7 @@ namespace renbezo
                 options.Add(new TQMenuOption(entry.Name, () => NewScreen = new TQHelpScreen(entry.PageIndex, this, localI, _Game.GameData), TQMenuOptionAftermath.Close));
             }
 
-            options.Add(new TQMenuOption(aw["TITLE_EXIT_HELP"], () => MakePauseMenu((int)PauseScreenSelection.Help), TQMenuOptionAftermath.DefaultClose));
+            options.Add(new TQMenuOption(Texts["TITLE_EXIT_HELP"], () => MakePauseMenu((int)PauseScreenSelection.Help), TQMenuOptionAftermath.DefaultClose));
             NewScreen = new TQPauseMenuPopup(this, options, selection);
         }
 
@@ -267,15 +267,15 @@ namespace renbezo
         {
             List<TQMenuOption> options = new List<TQMenuOption>()
             {
-                new TQMenuOption(aw["OPTIONS_AUDIO"], ShowAudioOptions, TQMenuOptionAftermath.None),
-                new TQMenuOption(() => aw["OPTIONS_MINIMAP"] + ": " + aw["OPTIONS_MINIMAP_" + TQGameOptions.MinimapLocation.ToString().ToUpperInvariant()], () =>
+                new TQMenuOption(Texts["OPTIONS_AUDIO"], ShowAudioOptions, TQMenuOptionAftermath.None),
+                new TQMenuOption(() => Texts["OPTIONS_MINIMAP"] + ": " + Texts["OPTIONS_MINIMAP_" + TQGameOptions.MinimapLocation.ToString().ToUpperInvariant()], () =>
                 {
                     if (TQGameOptions.MinimapLocation == MinimapOption.Right)
                         TQGameOptions.MinimapLocation = MinimapOption.Behind;
                     else
                         TQGameOptions.MinimapLocation += 1;
                 }, TQMenuOptionAftermath.RedrawParent),
-                new TQMenuOption(aw["OPTIONS_EXIT"], () =>
+                new TQMenuOption(Texts["OPTIONS_EXIT"], () =>
                 {
                     // always save on option exit. we could instead autosave every time an option is changed, but eh
                     TQGameOptions.SaveOptions();
@@ -291,11 +291,11 @@ namespace renbezo
         {
             List<TQMenuOption> options = new List<TQMenuOption>()
             {
-                new TQMenuOption(() => aw["AUDIO_OPTIONS_MUSIC_VOLUME"] + "   " + new string('l', TQAudio.MusicVolume) + new string('.', 3 - TQAudio.MusicVolume), () =>
+                new TQMenuOption(() => Texts["AUDIO_OPTIONS_MUSIC_VOLUME"] + "   " + new string('l', TQAudio.MusicVolume) + new string('.', 3 - TQAudio.MusicVolume), () =>
                     TQAudio.MusicVolume = TQAudio.MusicVolume == 3 ? 0 : TQAudio.MusicVolume + 1, TQMenuOptionAftermath.None),
-                new TQMenuOption(() => aw["AUDIO_OPTIONS_SOUND_VOLUME"] + "   " + new string('l', TQAudio.SoundVolume) + new string('.', 3 - TQAudio.SoundVolume), () =>
+                new TQMenuOption(() => Texts["AUDIO_OPTIONS_SOUND_VOLUME"] + "   " + new string('l', TQAudio.SoundVolume) + new string('.', 3 - TQAudio.SoundVolume), () =>
                     TQAudio.SoundVolume = TQAudio.SoundVolume == 3 ? 0 : TQAudio.SoundVolume + 1, TQMenuOptionAftermath.None),
-                new TQMenuOption(aw["OPTIONS_SUBMENU_EXIT"], () => ShowOptionsMenu(), TQMenuOptionAftermath.DefaultClose)
+                new TQMenuOption(Texts["OPTIONS_SUBMENU_EXIT"], () => ShowOptionsMenu(), TQMenuOptionAftermath.DefaultClose)
             };
 
             _AudioMenu = new TQPauseMenuPopup(this, options);

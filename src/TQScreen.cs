@@ -52,7 +52,7 @@ namespace renbezo
 
         protected static TQBmp MiscBitmap = new TQBmp("misc");
 
-        protected TQTexts aw = new TQTexts();
+        protected TQTexts Texts = new TQTexts();
         public TQBmp Canvas { get; } = new TQBmp(320, 180);
     }
 }

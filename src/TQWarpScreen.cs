@@ -34,7 +34,7 @@ namespace renbezo
 
             int menuWidth = 48 * _HorzWarps;
             int menuHeight = 48 * vertWarps + TQFont.CHARACTER_HEIGHT + 4; // Add TQFont.CHARACTER_HEIGHT for the text and 4 for a bit of spacing
-            int captionWidth = TQFont.GetTextWidth(aw["WARP_SELECT"]);
+            int captionWidth = TQFont.GetTextWidth(Texts["WARP_SELECT"]);
             Bounds = new Rectangle((320 - Math.Max(menuWidth, captionWidth)) / 2, (180 - menuHeight) / 2, Math.Max(menuWidth, captionWidth), menuHeight);
             if (captionWidth > menuWidth)
             {
@@ -187,7 +187,7 @@ namespace renbezo
 
         protected override void RenderContents()
         {
-            TQFont.DrawText(aw["WARP_SELECT"], PopupCanvas, new Point(_CaptionX, 0), 58);
+            TQFont.DrawText(Texts["WARP_SELECT"], PopupCanvas, new Point(_CaptionX, 0), 58);
             if (FrameCount % 30 < 15) _Selector.DrawTo(PopupCanvas, _Options[_Selection].MenuLocation.X - 4, _Options[_Selection].MenuLocation.Y - 4);
             foreach (var option in _Options)
             {

@@ -21,8 +21,8 @@ namespace renbezo
         {
             _OnComplete = onComplete;
             _State = initialValue;
-            _YesText = aw["GENERAL_YES"];
-            _NoText = aw["GENERAL_NO"];
+            _YesText = Texts["GENERAL_YES"];
+            _NoText = Texts["GENERAL_NO"];
             int yesTextWidth = TQFont.GetTextWidth(_YesText);
             int noTextWidth = TQFont.GetTextWidth(_NoText);
             int optionWidth = Math.Max(yesTextWidth, noTextWidth);
@@ -36,7 +36,7 @@ namespace renbezo
         protected override Rectangle CalculateBoundsForText()
         {
             var r = base.CalculateBoundsForText();
-            int optionWidth = Math.Max(TQFont.GetTextWidth(aw["GENERAL_YES"]), TQFont.GetTextWidth(aw["GENERAL_NO"])); // the base constructor calls this before _YesText and _NoText are set
+            int optionWidth = Math.Max(TQFont.GetTextWidth(Texts["GENERAL_YES"]), TQFont.GetTextWidth(Texts["GENERAL_NO"])); // the base constructor calls this before _YesText and _NoText are set
             r.Width = Math.Max(r.Width, 60 + optionWidth); 
             r.Height += (TQFont.CHARACTER_HEIGHT + 2) * 2;
             r.X = (320 - r.Width) / 2;

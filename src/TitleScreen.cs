@@ -23,11 +23,11 @@ namespace renbezo
         {
             List<TQMenuOption> options = new List<TQMenuOption>()
             {
-                new TQMenuOption(aw["TITLE_NEW_GAME"], () => NewScreen = new TQSplashScreen(false), TQMenuOptionAftermath.Close),
-                new TQMenuOption(aw["TITLE_CONTINUE"], () => NewScreen = new TQGameScreen(true), () => TQGameData.HasSaveFile, TQMenuOptionAftermath.Close),
-                new TQMenuOption(aw["TITLE_TUTORIAL"], () => ShowTutorialMenu(), TQMenuOptionAftermath.Close),
-                new TQMenuOption(aw["TITLE_HELP"], () => ShowHelpMenu(), TQMenuOptionAftermath.Close),
-                new TQMenuOption(aw["TITLE_QUIT"], () => TerminateGame = true, TQMenuOptionAftermath.Close)
+                new TQMenuOption(Texts["TITLE_NEW_GAME"], () => NewScreen = new TQSplashScreen(false), TQMenuOptionAftermath.Close),
+                new TQMenuOption(Texts["TITLE_CONTINUE"], () => NewScreen = new TQGameScreen(true), () => TQGameData.HasSaveFile, TQMenuOptionAftermath.Close),
+                new TQMenuOption(Texts["TITLE_TUTORIAL"], () => ShowTutorialMenu(), TQMenuOptionAftermath.Close),
+                new TQMenuOption(Texts["TITLE_HELP"], () => ShowHelpMenu(), TQMenuOptionAftermath.Close),
+                new TQMenuOption(Texts["TITLE_QUIT"], () => TerminateGame = true, TQMenuOptionAftermath.Close)
             };
 
             NewScreen = new TQMenuPopup(this, options, selection);
@@ -40,10 +40,10 @@ namespace renbezo
             for (int i = 1; i <= TUTORIAL_COUNT; i++)
             {
                 int tutorialIndex = i;
-                options.Add(new TQMenuOption(aw["TITLE_TUTORIAL_" + i], () => NewScreen = new TQGameScreen(false, tutorialIndex), TQMenuOptionAftermath.Close));
+                options.Add(new TQMenuOption(Texts["TITLE_TUTORIAL_" + i], () => NewScreen = new TQGameScreen(false, tutorialIndex), TQMenuOptionAftermath.Close));
             }
 
-            options.Add(new TQMenuOption(aw["TITLE_EXIT_TUTORIAL"], () => MakeTitleMenu(2), TQMenuOptionAftermath.DefaultClose));
+            options.Add(new TQMenuOption(Texts["TITLE_EXIT_TUTORIAL"], () => MakeTitleMenu(2), TQMenuOptionAftermath.DefaultClose));
             NewScreen = new TQMenuPopup(this, options, selection);
         }
 
@@ -58,7 +58,7 @@ namespace renbezo
                 options.Add(new TQMenuOption(entry.Name, () => NewScreen = new TQHelpScreen(entry.PageIndex, this, localI), TQMenuOptionAftermath.Close));
             }
 
-            options.Add(new TQMenuOption(aw["TITLE_EXIT_HELP"], () => MakeTitleMenu(3), TQMenuOptionAftermath.DefaultClose));
+            options.Add(new TQMenuOption(Texts["TITLE_EXIT_HELP"], () => MakeTitleMenu(3), TQMenuOptionAftermath.DefaultClose));
             NewScreen = new TQMenuPopup(this, options, selection);
         }
 
