@@ -50,7 +50,7 @@ namespace renbezo {
                     PickupType.Broggle => 4,
                     PickupType.Almond => 4,
                     PickupType.Feather => (FrameCount / 2 % 6) + 4,
-                    PickupType.Powerup => (int)Powerup <= (int)PowerupType.Roll ? 4 : 0,
+                    PickupType.Powerup => Powerup <= PowerupType.Roll ? 4 : 0,
                     _ => throw new ArgumentException()
                 };
             }
@@ -67,7 +67,7 @@ namespace renbezo {
         };
 
         public void BeginRemove() {
-            if (Kind == PickupType.Powerup && (int)Powerup >= (int)PowerupType.Shield && !Remove) {
+            if (Kind == PickupType.Powerup && Powerup >= PowerupType.Shield && !Remove) {
                 Remove = true;
                 TQAudio.PlaySound(PickupSound);
             }

@@ -369,12 +369,12 @@ namespace renbezo
  
     public TQBmp MakeScaledBitmapByWidth(int targetWidth)
     {
-      FindIdealScale((double)targetWidth / (double)Width, out int scaleUp, out int scaleDown);
+      FindIdealScale((double)targetWidth / Width, out int scaleUp, out int scaleDown);
       return MakeUpscaledBitmap(scaleUp).MakeDownscaledBitmap(scaleDown);
     }
     public TQBmp MakeScaledBitmapByHeight(int targetHeight)
     {
-      FindIdealScale((double)targetHeight / (double)Height, out int scaleUp, out int scaleDown);
+      FindIdealScale((double)targetHeight / Height, out int scaleUp, out int scaleDown);
       return MakeUpscaledBitmap(scaleUp).MakeDownscaledBitmap(scaleDown);
     }
     public TQBmp MakeScaledBitmapByFactor(int up, int down)

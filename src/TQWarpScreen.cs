@@ -28,7 +28,7 @@ namespace renbezo
         public TQWarpScreen(TQScreen parent, GaldelioLocation[] destinations, Func<GaldelioLocation, TQBmp> makeBitmapFunction, Action<GaldelioLocation> applyWarpFunction) : base(parent)
         {
             _OnSelect = applyWarpFunction;
-            var actualDestinations = destinations.Where(des => des != null).Cast<GaldelioLocation>().ToList();
+            var actualDestinations = destinations.Where(des => des != null).ToList();
             _HorzWarps = Math.Max((actualDestinations.Count + 1) / 2, 2);
             int vertWarps = actualDestinations.Count < 3 ? 1 : 2;
 
