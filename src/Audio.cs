@@ -115,10 +115,10 @@ namespace renbezo {
 							});
 						}
 						notes = notes.OrderBy((MusicNote note) => note.StartTime).ToList();
-						var n0 = notes.OrderByDescending((MusicNote note) => note.StartTime + note.Duration).First();
-						int totalDuration = n0.StartTime + n0.Duration;
+						var lastNote = notes.OrderByDescending((MusicNote note) => note.StartTime + note.Duration).First();
+						int totalDuration = lastNote.StartTime + lastNote.Duration;
 						var instances = new List<NoteInstance>();
-						double[] sample32k = new double[totalDuration];
+						double[] samples = new double[totalDuration];
 						double maxVolume = 0;
 						//generate instances
 						int time = 0;
@@ -151,17 +151,16 @@ namespace renbezo {
 							double waveValue = 0;
 							for(int i = 0; i < instances.Count; i++) {
 								if(instances[i].DieFrame > time) {
-									double x = instances[i].GetCurrentValue();
-									waveValue += x;
+									waveValue += instances[i].GetCurrentValue();
 								}
 							}
-							sample32k[time] = waveValue;
+							samples[time] = waveValue;
 							maxVolume = Math.Max(Math.Abs(waveValue), maxVolume);
 							time++;
 						}
 						var data = new short[totalDuration];
 						for(int i = 0; i < totalDuration; i++) {
-							data[i] = maxVolume > 1 ? (short)Math.Round(sample32k[i] / maxVolume * short.MaxValue * VOLUME_FACTOR) : (short)Math.Round(sample32k[i] * short.MaxValue * VOLUME_FACTOR);
+							data[i] = maxVolume > 1 ? (short)Math.Round(samples[i] / maxVolume * short.MaxValue * VOLUME_FACTOR) : (short)Math.Round(samples[i] * short.MaxValue * VOLUME_FACTOR);
 						}
 						m.Data = data;
 						_MusicData.Add(name, m);
@@ -216,7 +215,7 @@ namespace renbezo {
 			static double MakeSawtoothWave(double stageFraction) => stageFraction;
 			static double MakeTriangleWave(double stageFraction) => 1 - Math.Abs(stageFraction * 2);
 			static double MakeKeyWave(double stageFraction) { double n = MakeSawtoothWave(stageFraction); return n <= 0 ? -1 - n : n; }
-			static double MakeCircleWave(double stageFraction) { double intermidiate = stageFraction < 0 ? (stageFraction + 1) * 2 - 1 : 3 - (stageFraction + 1) * 2; return Math.Sqrt(1 - intermidiate * intermidiate) * Math.Sign(stageFraction); }
+			static double MakeCircleWave(double stageFraction) { double intermediate = stageFraction < 0 ? (stageFraction + 1) * 2 - 1 : 3 - (stageFraction + 1) * 2; return Math.Sqrt(1 - intermediate * intermediate) * Math.Sign(stageFraction); }
 			static double MakeBugWave(double stageFraction) { stageFraction = stageFraction * 2 % 1; return Math.Sqrt(1 - stageFraction * stageFraction) * (stageFraction < 0.5 ? 1 : -1); }
 			static double MakeNoise(double stageFraction) => _NoiseRNG.NextDouble() * 2 - 1;
 			static readonly Random _NoiseRNG = new(NOISE_SEED);
@@ -242,29 +241,29 @@ namespace renbezo {
 		public static string[] SoundNames => _Sounds.Keys.ToArray();
 
 		public static void LoadSounds() {
-			var ti = new List<TempSoundInfo>();
+			var soundInfos = new List<TempSoundInfo>();
 			using (var ms = TQData.GetFile("sound")) {
 				using(var r = new BinaryReader(ms)) {
 					do {
-						ti.Add(new() {
+						soundInfos.Add(new() {
 							Name = new string(r.ReadChars(7)),
 							Offset = r.ReadInt32(),
 							Length = r.ReadInt32(),
 						});
-					} while(ms.Position < ti[0].Offset);
+					} while(ms.Position < soundInfos[0].Offset);
 
-					for(int i = 0; i < ti.Count; i++) {
-						ms.Position = ti[i].Offset;
-						byte[] oB = new byte[ti[i].Length * 2];
-						for(int j = 0; j < ti[i].Length; j++) {
+					for(int i = 0; i < soundInfos.Count; i++) {
+						ms.Position = soundInfos[i].Offset;
+						byte[] sampleBytes = new byte[soundInfos[i].Length * 2];
+						for(int j = 0; j < soundInfos[i].Length; j++) {
 							int k = r.ReadByte();
 							if(k > 127)
 								k = (-256) + k;
 							k *= 256;
-							oB[j * 2] = (byte)(k & 0xFF);
-							oB[j * 2 + 1] = (byte)((k & 0xFF00) >> 8);
+							sampleBytes[j * 2] = (byte)(k & 0xFF);
+							sampleBytes[j * 2 + 1] = (byte)((k & 0xFF00) >> 8);
 						}
-						_Sounds.Add(ti[i].Name, new Microsoft.Xna.Framework.Audio.SoundEffect(oB, SFX_SAMPLE_RATE, Microsoft.Xna.Framework.Audio.AudioChannels.Mono));
+						_Sounds.Add(soundInfos[i].Name, new Microsoft.Xna.Framework.Audio.SoundEffect(sampleBytes, SFX_SAMPLE_RATE, Microsoft.Xna.Framework.Audio.AudioChannels.Mono));
 					}
 				}
 			}

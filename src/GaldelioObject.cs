@@ -413,7 +413,7 @@ namespace renbezo
                     if (!IsInWater)
                     {
                         InputTests.Add(HandleInputGlideTransition);
-                        InputTests.Add(HandleInputStompTransitition);
+                        InputTests.Add(HandleInputStompTransition);
                         InputTests.Add(HandleInputGrabTransition);
                     }
                     InputTests.Add(HandleInputScream);
@@ -442,8 +442,7 @@ namespace renbezo
             }
             foreach (Func<bool> test in InputTests)
             {
-                bool result = test();
-                if (!result)
+                if (!test())
                 {
                     return;
                 }
@@ -527,7 +526,7 @@ namespace renbezo
             return true;
         }
 
-        private bool HandleInputStompTransitition()
+        private bool HandleInputStompTransition()
         {
             if (TQInput.State[GameKey.Bite] == GameKeyState.Press && TQInput.IsButtonDown(GameKey.Down) && GameData.Powerups[PowerupType.Stomp])
             {

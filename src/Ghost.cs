@@ -56,9 +56,8 @@ namespace renbezo
                 case 9: eX = -2; break;
                 default: eX = 0; break;
             }
-            var r = eX;
 
-            switch (r) {
+            switch (eX) {
                 case -2:
                     X--;
                     break;

@@ -4,7 +4,7 @@ using System;
 namespace renbezo {
     class SpiderObject : BaseGameEnemy {
         public override int BestiaryID => _IsGravityShifter ? 8 : 3;
-        private const string SPIDER_GRAVITYSHFITER_PREFIX = "SPACE";
+        private const string SPIDER_GRAVITYSHIFTER_PREFIX = "SPACE";
         private const string SPIDER_JUMP = "SPIDER_JUMP";
         private const string SPIDER_WALK = "SPIDER_WALK";
         private const string SPIDER_INVERT_SUFFIX = "_INVERT";
@@ -31,7 +31,7 @@ namespace renbezo {
 
         protected override int STANDARD_KNOCKBACK_Y_CHANGE => base.STANDARD_KNOCKBACK_Y_CHANGE * _DY;
 
-        public override string SpriteBankName => (_IsGravityShifter ? SPIDER_GRAVITYSHFITER_PREFIX : "") + (_Action == SpiderAction.Walk ? SPIDER_WALK : SPIDER_JUMP) + (IsInverted ? SPIDER_INVERT_SUFFIX : "");
+        public override string SpriteBankName => (_IsGravityShifter ? SPIDER_GRAVITYSHIFTER_PREFIX : "") + (_Action == SpiderAction.Walk ? SPIDER_WALK : SPIDER_JUMP) + (IsInverted ? SPIDER_INVERT_SUFFIX : "");
         public override int SpriteIndex => _Action == SpiderAction.Walk ? (FrameCount / 2) % 4 : 0;
 
         public SpiderObject(TQGameScreen gameScreen, bool inverted, bool gravityShifter, int identifier) : base(gameScreen, identifier) {

@@ -26,8 +26,7 @@ namespace renbezo
         if (dataFileStream.Position >= dataFileStream.Length) throw new System.ArgumentException("No file named " + name.Trim() + " in tq.bin");
         dataFileStream.Seek(4, SeekOrigin.Current);
       }
-      int dataPos = reader.ReadInt32();
-      dataFileStream.Position = dataPos;
+      dataFileStream.Position = reader.ReadInt32();
       using (Stream zReader = new ZLibStream(dataFileStream, CompressionMode.Decompress, true)) {
         Stream returnStream = new MemoryStream();
         zReader.CopyTo(returnStream);

@@ -410,8 +410,7 @@ internal class MapManager {
     /// <param name="tile"></param>
     /// <returns></returns>
     public TileProperty GetTilePropertyByTile( Point tile ) {
-        Int32 ti = this.GetTileIndexByTile( tile );
-        return TQTileProperties.TileEffect[ti];
+        return TQTileProperties.TileEffect[this.GetTileIndexByTile( tile )];
     }
     /// <summary>
     /// Checks whether a list of tile properties contains the property of the tile at a tile position.
@@ -475,8 +474,7 @@ internal class MapManager {
     /// <returns></returns>
     public TileAnimation GetTileAnimationByTile( Point tile ) => TQTileProperties.TileAnimation[this.GetTileIndexByTile( tile )];
     public Int32 GetTileDamageByTile( Point tile ) {
-        Int32 ti = this.GetTileIndexByTile( tile );
-        return TQTileProperties.TileDamage[ti];
+        return TQTileProperties.TileDamage[this.GetTileIndexByTile( tile )];
     }
     public Int32 GetObjectIndexByTile( Point tile ) => this.GetTileDataByTile( tile ).ObjectIndex;
     public Int32 GetSwitchIndexByTile( Point tile ) => this.GetTileDataByTile( tile ).SwitchIndex;
@@ -579,21 +577,20 @@ internal class MapManager {
     public void BepiscopterUnlock() {
         for( Int32 y = 0; y < TQMapSegment.MapHeight * TQMapTile.TILES_PER_SEGMENT; ++y ) {
             for( Int32 x = 0; x < TQMapSegment.MapWidth * TQMapTile.TILES_PER_SEGMENT; ++x ) {
-                Point pt = new Point( x, y );
-                if( this.GetSwitchIndexByTile( pt ) != MapManager.BEPISCOPTER_TRAP_SWITCH_ID ) {
+                Point tile = new Point( x, y );
+                if( this.GetSwitchIndexByTile( tile ) != MapManager.BEPISCOPTER_TRAP_SWITCH_ID ) {
                     continue;
                 }
-                this.TileToTileAndSegment( pt, out Point result, out Point tileCoord );
-                Int32 idx = this.GetTileIndexByTile( pt );
-                switch( idx ) {
+                this.TileToTileAndSegment( tile, out Point map, out Point tileCoord );
+                switch( this.GetTileIndexByTile( tile ) ) {
                 case MapManager.BEPISCOPTER_TRAP_ELEVATOR_BOTTOM_DEST_TILE:
-                    this[result.X, result.Y].TileData[tileCoord.X, tileCoord.Y].TileIndex = MapManager.BEPISCOPTER_TRAP_ELEVATOR_BOTTOM_SOURCE_TILE;
+                    this[map.X, map.Y].TileData[tileCoord.X, tileCoord.Y].TileIndex = MapManager.BEPISCOPTER_TRAP_ELEVATOR_BOTTOM_SOURCE_TILE;
                     continue;
                 case MapManager.BEPISCOPTER_TRAP_SWITCH_SOURCE_TILE:
-                    this[result.X, result.Y].TileData[tileCoord.X, tileCoord.Y].TileIndex = MapManager.BEPISCOPTER_TRAP_SWITCH_DEST_TILE;
+                    this[map.X, map.Y].TileData[tileCoord.X, tileCoord.Y].TileIndex = MapManager.BEPISCOPTER_TRAP_SWITCH_DEST_TILE;
                     continue;
                 case MapManager.BEPISCOPTER_TRAP_ELEVATOR_TOP_DEST_TILE:
-                    this[result.X, result.Y].TileData[tileCoord.X, tileCoord.Y].TileIndex = MapManager.BEPISCOPTER_TRAP_ELEVATOR_TOP_SOURCE_TILE;
+                    this[map.X, map.Y].TileData[tileCoord.X, tileCoord.Y].TileIndex = MapManager.BEPISCOPTER_TRAP_ELEVATOR_TOP_SOURCE_TILE;
                     break;
                 }
             }

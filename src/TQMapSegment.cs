@@ -158,12 +158,12 @@ namespace renbezo
 
 			var index = 0;
 			var stream = _MapData;
-			var fs = _Reader;
+			var reader = _Reader;
 			stream.Position = MAPDATA_HEADER_SIZE;
 
 			while (stream.Position < stream.Length)
 			{
-				if ((fs.ReadUInt32() & 0xFFFFFF) == identifier)
+				if ((reader.ReadUInt32() & 0xFFFFFF) == identifier)
 					return index;
 
 				stream.Position += BANK_SIZE - sizeof(int);
@@ -176,21 +176,21 @@ namespace renbezo
 		private void LoadData(int bankIndex)
 		{
 			var stream = _MapData;
-			var fs = _Reader;
+			var reader = _Reader;
 			stream.Position = bankIndex * BANK_SIZE + MAPDATA_HEADER_SIZE;
 			//Read segment flags / identifier
-			var flags = fs.ReadInt32();
+			var flags = reader.ReadInt32();
 
 			Identifier = flags & 0x00FFFFFF;
 			_LinkedMaps = (flags & 0x0F000000) >> 24;
 
 			//Read segment location
-			Location = new Point { X = fs.ReadUInt16(), Y = fs.ReadUInt16() };
+			Location = new Point { X = reader.ReadUInt16(), Y = reader.ReadUInt16() };
 
 			//Read tile palette
 			var palette = new byte[16];
 			for (var i = 0; i < 16; i++)
-				palette[i] = fs.ReadByte();
+				palette[i] = reader.ReadByte();
 
 			//Read tiles
 			byte tile;
@@ -198,7 +198,7 @@ namespace renbezo
 			{
 				for (var x = 0; x < 16; x++)
 				{
-					tile = fs.ReadByte();
+					tile = reader.ReadByte();
 					TileData[x,y].TileIndex = (palette[(tile & 0xF0) >> 4] * 16) + (tile & 0x0F);
 					TileData[x, y].ObjectIndex = -1;
 					TileData[x, y].SwitchIndex = -1;
@@ -209,7 +209,7 @@ namespace renbezo
 			ushort objData;
 			for (var i = 0; i < 16; i++)
 			{
-				objData = fs.ReadUInt16();
+				objData = reader.ReadUInt16();
 
 				//A value of $FF in the MSB means "no object", which is the default value
 				if ((objData & 0xFF00) != 0xFF00)
@@ -226,7 +226,7 @@ namespace renbezo
 			ushort switchData;
 			for (var i = 0; i < 16; i++)
 			{
-				switchData = fs.ReadUInt16();
+				switchData = reader.ReadUInt16();
 
 				if ((switchData & 0xFF00) != 0xFF00)
 				{
@@ -238,7 +238,7 @@ namespace renbezo
 				}
 			}
 
-			Music = new string(fs.ReadChars(7)).Trim();
+			Music = new string(reader.ReadChars(7)).Trim();
 		}
 
 		public void ApplySwitch(int index, List<Point> changedTiles)

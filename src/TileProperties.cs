@@ -33,8 +33,7 @@ namespace renbezo
 					//Read damage values
 					for (var i = 0; i < damageTileCount; i++)
 					{
-						var value = reader.ReadByte();
-						TileDamage[damageTiles[i]] = value;
+						TileDamage[damageTiles[i]] = reader.ReadByte();
 					}
 				}
 			}
