@@ -37,7 +37,7 @@ namespace renbezo {
 					x *= FREQ_SHIFT_FACTOR;
 				}
 			}
-			x = 440;
+			x = REFERENCE_KEY_FREQUENCY;
 			y = x;
 			for(int i = 68; i >= 0; i--) {
 				if((REFERENCE_KEY_INDEX - i) % 12 == 0) {

@@ -51,7 +51,7 @@ namespace renbezo {
 			}
 		}
 
-		public void SetVolume(int volume) => _Instance.Volume = Math.Clamp(volume / 3f, 0f, 1f);
+		public void SetVolume(int volume) => _Instance.Volume = Math.Clamp(volume / (float)TQAudio.VOLUME_CAP, 0f, 1f);
 
 		private void SubmitBuffer(object sender, EventArgs args) => DoSubmitBuffer();
 		private void DoSubmitBuffer() {

@@ -249,7 +249,7 @@ namespace renbezo
 
         public bool IncreaseActiveGaldelioMaxHealth()
         {
-            if (GameData.GaldelioMaxHealth >= 10)
+            if (GameData.GaldelioMaxHealth >= TQGameData.HEALTH_CAP)
                 return false;
 
             GameData.GaldelioMaxHealth++;
@@ -310,7 +310,7 @@ namespace renbezo
             var options = new List<TQMenuOption>
             {
                 new TQMenuOption(Texts["DEBUG_HEAL"], () => ChangeActiveGaldelioHealth(99), () => GameData.GaldelioHealth < GameData.GaldelioMaxHealth, TQMenuOptionAftermath.RedrawParent),
-                new TQMenuOption(Texts["DEBUG_HEALTH"], () => IncreaseActiveGaldelioMaxHealth(), () => GameData.GaldelioMaxHealth < 10, TQMenuOptionAftermath.RedrawParent),
+                new TQMenuOption(Texts["DEBUG_HEALTH"], () => IncreaseActiveGaldelioMaxHealth(), () => GameData.GaldelioMaxHealth < TQGameData.HEALTH_CAP, TQMenuOptionAftermath.RedrawParent),
                 new TQMenuOption(index => Texts["DEBUG_SWITCH"] + " #" + index + " " + (GameData.Switches[index] ? Texts["DEBUG_STATE_ON"] : Texts["DEBUG_STATE_OFF"]),
                                  index => FlipSwitch(index), 0, 254, TQMenuOptionAftermath.RedrawParent),
                 new TQMenuOption(index =>
@@ -399,7 +399,7 @@ namespace renbezo
         const int BOSS_METER_X = 231;
         const int BOSS_METER_Y = 4;
 
-        int _FeatherCounterY = 180, _FeatherCounterVisiblePeriod;
+        int _FeatherCounterY = SCREEN_HEIGHT, _FeatherCounterVisiblePeriod;
         const int FEATHER_COUNTER_VISIBLE_DURATION = 120;
 
         const int ICON_VISIBLE_DURATION = 100;
@@ -541,7 +541,7 @@ namespace renbezo
                 if (abo.IsBigBubble && !abo.Popping && CheckCollision(PlayerGaldelio, abo))
                 {
                     abo.Pop();
-                    PlayerGaldelio.CurrentBreath = 10;
+                    PlayerGaldelio.CurrentBreath = GaldelioObject.GALDELIO_BREATH_CAPACITY;
                     TQAudio.PlaySound("air3");
                 }
             }
@@ -749,7 +749,7 @@ namespace renbezo
                         Flipped = RNG.Next(2) == 1
                     };
 
-                    ViewCenterX = PlayerGaldelio.X + (PlayerGaldelio.Flipped ? -24 : IDEAL_OFFSET_X);
+                    ViewCenterX = PlayerGaldelio.X + (PlayerGaldelio.Flipped ? -IDEAL_OFFSET_X : IDEAL_OFFSET_X);
                     ViewCenterY = PlayerGaldelio.Y + IDEAL_OFFSET_Y;
                     Map.UpdateCenterPosition(new(ViewCenterX, ViewCenterY));
 
@@ -772,7 +772,7 @@ namespace renbezo
                         break;
 
                     case ObjectID.TIELLET1_OPEN:
-                        int trueIndex = objectData.ObjectIndex - 28;
+                        int trueIndex = objectData.ObjectIndex - ObjectID.TIELLET0_OPEN;
                         if (GameData.Tiellets[trueIndex])
                             break;
                         GameObjects.Add(new TielletObject(this, ID, trueIndex, false) { X = objectData.PixelLocation.X + 8, Y = objectData.PixelLocation.Y + TOTAL_ADDITIONAL_Y_OFFSET });
@@ -1026,7 +1026,7 @@ namespace renbezo
                 return;
 
             int idealX = PlayerGaldelio.X + IDEAL_OFFSET_X * PlayerGaldelio.DX, idealY = PlayerGaldelio.Y + IDEAL_OFFSET_Y + PlayerGaldelio.VertViewOffset;
-            if (Boss != null && Math.Abs(PlayerGaldelio.X - Boss.X) < 320 && Math.Abs(PlayerGaldelio.Y - Boss.Y) < 180)
+            if (Boss != null && Math.Abs(PlayerGaldelio.X - Boss.X) < SCREEN_WIDTH && Math.Abs(PlayerGaldelio.Y - Boss.Y) < SCREEN_HEIGHT)
                 Boss.ModifyViewPoint(ref idealX, ref idealY);
 
             if (ViewCenterX == idealX && ViewCenterY == idealY)
@@ -1070,7 +1070,7 @@ namespace renbezo
         public int ViewTop => ViewCenterY - SCREEN_HEIGHT / 2;
         public int ViewRight => ViewCenterX + SCREEN_WIDTH / 2;
         public int ViewBottom => ViewCenterY + SCREEN_HEIGHT / 2;
-        public Rectangle ViewRect => new(ViewLeft, ViewTop, 320, 180);
+        public Rectangle ViewRect => new(ViewLeft, ViewTop, SCREEN_WIDTH, SCREEN_HEIGHT);
 
         // MINIMAP
 
@@ -1233,7 +1233,7 @@ namespace renbezo
                     _FeatherCounterY -= 2;
             }
 
-            if (_FeatherCounterVisiblePeriod == 0 && _FeatherCounterY < 180)
+            if (_FeatherCounterVisiblePeriod == 0 && _FeatherCounterY < SCREEN_HEIGHT)
                 _FeatherCounterY += 2;
 
             if (_IconTimer > 0 && !_IconFreeze)
@@ -1357,7 +1357,7 @@ namespace renbezo
 
         void RenderObjects(bool foreground)
         {
-            Rectangle screen = new(ViewLeft, ViewTop, 320, 180);
+            Rectangle screen = new(ViewLeft, ViewTop, SCREEN_WIDTH, SCREEN_HEIGHT);
 
             // object
             for (int i = 0; i < GameObjects.Count; i++)
@@ -1443,7 +1443,7 @@ namespace renbezo
 
         void RenderFeatherCounter()
         {
-            if (_FeatherCounterVisiblePeriod == 0 && _FeatherCounterY >= 180)
+            if (_FeatherCounterVisiblePeriod == 0 && _FeatherCounterY >= SCREEN_HEIGHT)
                 return;
 
             string featherText = GameData.Feathers.ToString() + "/" + TQGameData.TOTAL_FEATHER_COUNT_STRING;

@@ -55,8 +55,8 @@ namespace renbezo
 					{
 						TQHelpImage image = default(TQHelpImage);
 						int dstOffset = f.ReadUInt16();
-						image.Dst.X = dstOffset % 320;
-						image.Dst.Y = dstOffset / 320;
+						image.Dst.X = dstOffset % SCREEN_WIDTH;
+						image.Dst.Y = dstOffset / SCREEN_WIDTH;
 						image.Src = new Microsoft.Xna.Framework.Rectangle(f.ReadUInt16(), f.ReadUInt16(), f.ReadByte(), f.ReadByte());
 						image.BestiaryID = f.ReadSByte();
 						helpPage.Images.Add(image);
@@ -66,8 +66,8 @@ namespace renbezo
 					{
 						TQHelpText text = default(TQHelpText);
 						int dstOffset = f.ReadUInt16();
-						text.Dst.X = dstOffset % 320;
-						text.Dst.Y = dstOffset / 320;
+						text.Dst.X = dstOffset % SCREEN_WIDTH;
+						text.Dst.Y = dstOffset / SCREEN_WIDTH;
 						int quickDigits = f.ReadUInt16();
 						text.Alignment = ((quickDigits & 0b1100_0000_0000_0000) >> 14) - 1;
 						quickDigits &= 0b0011_1111_1111_1111;

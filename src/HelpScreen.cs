@@ -11,7 +11,7 @@ namespace renbezo
 		TQHelpPage _CurrentPage;
 		readonly IHelpBacklink _Origin;
 		readonly int _RestoreIndex;
-		readonly TQBmp _Content = new TQBmp(320, 180);
+		readonly TQBmp _Content = new TQBmp(SCREEN_WIDTH, SCREEN_HEIGHT);
 		readonly System.Collections.Generic.List<int> _BestiaryIDs;
 		bool _EnableTouchButtons;
 		bool _BestiaryDebug;

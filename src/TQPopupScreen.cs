@@ -25,7 +25,7 @@ namespace renbezo
         {
         }
 
-        private readonly TQBmp _Buffer = new TQBmp(320, 180);
+        private readonly TQBmp _Buffer = new TQBmp(Constants.SCREEN_WIDTH, Constants.SCREEN_HEIGHT);
         private bool _RedrawFlag = true;
         public TQPopupScreen(TQScreen parent, Rectangle bounds) : base(parent, null)
         {

@@ -53,6 +53,6 @@ namespace renbezo
         protected static TQBmp MiscBitmap = new TQBmp("misc");
 
         protected TQTexts Texts = new TQTexts();
-        public TQBmp Canvas { get; } = new TQBmp(320, 180);
+        public TQBmp Canvas { get; } = new TQBmp(Constants.SCREEN_WIDTH, Constants.SCREEN_HEIGHT);
     }
 }

@@ -24,7 +24,7 @@ namespace renbezo
             using (var file = TQData.GetFile("text"))
             using (var reader = new BinaryReader(file, Encoding.ASCII))
             {
-                file.Position = 16;
+                file.Position = TEXT_NAME_LENGTH_LIMIT;
                 int textsDataEndOffset = reader.ReadInt32();
                 file.Position = 0;
                 while (textsDataEndOffset > file.Position)

@@ -35,7 +35,7 @@ namespace renbezo
             int menuWidth = 48 * _HorzWarps;
             int menuHeight = 48 * vertWarps + TQFont.CHARACTER_HEIGHT + 4; // Add TQFont.CHARACTER_HEIGHT for the text and 4 for a bit of spacing
             int captionWidth = TQFont.GetTextWidth(Texts["WARP_SELECT"]);
-            Bounds = new Rectangle((320 - Math.Max(menuWidth, captionWidth)) / 2, (180 - menuHeight) / 2, Math.Max(menuWidth, captionWidth), menuHeight);
+            Bounds = new Rectangle((Constants.SCREEN_WIDTH - Math.Max(menuWidth, captionWidth)) / 2, (Constants.SCREEN_HEIGHT - menuHeight) / 2, Math.Max(menuWidth, captionWidth), menuHeight);
             if (captionWidth > menuWidth)
             {
                 _Inset = (captionWidth - menuWidth) / 2;

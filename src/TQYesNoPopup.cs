@@ -39,8 +39,8 @@ namespace renbezo
             int optionWidth = Math.Max(TQFont.GetTextWidth(Texts["GENERAL_YES"]), TQFont.GetTextWidth(Texts["GENERAL_NO"])); // the base constructor calls this before _YesText and _NoText are set
             r.Width = Math.Max(r.Width, 60 + optionWidth); 
             r.Height += (TQFont.CHARACTER_HEIGHT + 2) * 2;
-            r.X = (320 - r.Width) / 2;
-            r.Y = (180 - r.Height) / 2;
+            r.X = (Constants.SCREEN_WIDTH - r.Width) / 2;
+            r.Y = (Constants.SCREEN_HEIGHT - r.Height) / 2;
             return r;
         }
 
