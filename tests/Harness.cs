@@ -60,7 +60,7 @@ namespace RenbeZo.Tests
                 File.Delete(TQGameData.SaveFileName);
         }
 
-        // takes the enemies and their projectiles out, for jobs that do not involve them
+        // takes the enemies and their projectiles out, for tests that do not involve them
         public static TQGameScreen Quiet(TQGameScreen game)
         {
             Objects(game).RemoveAll(obj => obj.IsEnemy || obj is ProjectileObject);

@@ -5,7 +5,7 @@ using static RenbeZo.Tests.Harness;
 
 namespace RenbeZo.Tests
 {
-    // The gameplay jobs, played on the demo world through TQGameScreen
+    // Gameplay, played on the demo world through TQGameScreen
     public class WorldTests
     {
         [Fact]
