@@ -664,7 +664,7 @@ namespace renbezo
 
         private void HandleDialogue(string textBaseName)
         {
-            _Game.NewScreen= new TQMessagePopup(_Game, Texts[textBaseName], 6);
+            _Game.NewScreen= new TQMessagePopup(_Game, Texts[textBaseName], TQGameScreen.DIALOGUE_COLOR);
         }
 
         private bool HandleInputLook()

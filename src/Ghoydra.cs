@@ -253,7 +253,7 @@ namespace renbezo
             {
                 //Battle ain't started yet
 
-                if (Map.GetObjectIndexByPixel(new Point(_Game.PlayerGaldelio.X, _Game.PlayerGaldelio.Y)) ==  127)
+                if (Map.GetObjectIndexByPixel(new Point(_Game.PlayerGaldelio.X, _Game.PlayerGaldelio.Y)) == TQGameScreen.ObjectID.BOSS_TRIGGER)
                 {
                     _Active = true;
                     _Game.Boss = this;

@@ -113,7 +113,7 @@ namespace renbezo
 			//Apply switches (overrides map data)
 			if (switches != null)
 			{
-				for (var i = 0; i < 256; i++)
+				for (var i = 0; i < TQGameData.SWITCH_COUNT; i++)
 				{
 					if (switches[i])
 						ApplySwitch(i, null);

@@ -187,7 +187,7 @@ namespace renbezo
                 TQMenuOption option = Options[i];
                 int xp = (Bounds.Width - TQFont.GetTextWidth(option.Text)) / 2;
 
-                int primary = i == _SelectionIndex ? 73 : 58;
+                int primary = i == _SelectionIndex ? MENU_SELECTED_COLOR : MENU_TEXT_COLOR;
 
                 if (!option.Enabled)
                     primary += 1;

@@ -17,7 +17,7 @@ namespace renbezo
         private readonly string _YesText = "";
         private readonly string _NoText = "";
 
-        public TQYesNoPopup(TQScreen parent, string lines, Action<bool> onComplete, bool initialValue = true, int color = 37, int shadowColor = -1) : base(parent, lines, color, shadowColor)
+        public TQYesNoPopup(TQScreen parent, string lines, Action<bool> onComplete, bool initialValue = true, int color = DEFAULT_TEXT_COLOR, int shadowColor = -1) : base(parent, lines, color, shadowColor)
         {
             _OnComplete = onComplete;
             _State = initialValue;
